@@ -1,0 +1,8 @@
+namespace NorraZo.RhinoIntegration
+{
+    public enum RobotMeshKind
+    {
+        Visual,
+        Collision
+    }
+}
