@@ -1,0 +1,7 @@
+namespace NorraZo.Core.Commands;
+
+public enum AnalogOutputDomain
+{
+    Current = 0,
+    Voltage = 1
+}

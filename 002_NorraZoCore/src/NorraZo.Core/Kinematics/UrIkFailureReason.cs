@@ -1,0 +1,10 @@
+namespace NorraZo.Core.Kinematics
+{
+    public enum UrIkFailureReason
+    {
+        None,
+        TargetNotReached,
+        JointPositionLimitExceeded,
+        PreferredConfigurationExceedsJointPositionLimit
+    }
+}
