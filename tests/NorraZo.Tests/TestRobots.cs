@@ -12,4 +12,6 @@ internal static class TestRobots
     public static UrKinematics Ur5eKinematics() => new(Ur5eD, Ur5eA, UrAlpha);
 
     public static RobotDhParameters Ur5eDh() => new(Ur5eD, Ur5eA, UrAlpha);
+
+    public static RobotKinematicDefinition Ur5e() => new("ur5e", "UR5e", Ur5eDh(), Array.Empty<RobotJointFrame>());
 }

@@ -125,7 +125,7 @@ namespace NorraZo.Execution.Simulation
         private static void SetAnalogOutputType(ref uint bits, int index, AnalogOutputDomain domain)
         {
             uint mask = 1U << (index + 2);
-            bits = domain == AnalogOutputDomain.Current ? bits | mask : bits & ~mask;
+            bits = domain == AnalogOutputDomain.Voltage ? bits | mask : bits & ~mask;
         }
     }
 
@@ -142,7 +142,7 @@ namespace NorraZo.Execution.Simulation
                 program.Robot, program.UnitScale, registry, null, 0).CreateChildContext(1);
             IEnumerable<ToolDefinition> definitions = new ToolDefinition[1]
                 .Concat(program.Steps.OfType<BakedMotionStep>().Select(step => ((MotionCommand)step.Command).Tool));
-            bodyContext.SetToolManifest(UrScriptToolManifest.Create(definitions, bodyContext));
+            UrScriptCommandSerializationHelpers.SetToolManifest(bodyContext, UrScriptToolManifest.Create(definitions, bodyContext));
 
             foreach (BakedProgramStep step in program.Steps)
             {

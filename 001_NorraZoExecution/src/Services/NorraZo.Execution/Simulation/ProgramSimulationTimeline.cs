@@ -133,7 +133,7 @@ namespace NorraZo.Execution.Simulation
             Pose pose = resolver.SolveForwardPose(jointCommand.JointTarget, toolState);
             return new ProgramMotionSegment(motionStep.CommandIndex, 0, motionStep.CommandName, motionStep.CommandType,
                 ProgramMotionInterpolation.Joint, jointCommand.JointTarget, jointCommand.JointTarget,
-                pose, pose, toolState, useTargetAsCartesianPose: true);
+                pose, pose, toolState, true, null, null, null, null, 0.0, 0.0, null, null, null, 0.0, 1.0);
         }
 
         private ProgramMotionSegment FindSegment(double normalizedPosition)

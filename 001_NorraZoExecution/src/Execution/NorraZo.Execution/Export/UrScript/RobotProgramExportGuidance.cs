@@ -1,0 +1,9 @@
+namespace NorraZo.Execution.Export.UrScript
+{
+    public enum RobotProgramExportGuidance
+    {
+        None,
+        ConsiderFileUpload,
+        PreferFileUpload
+    }
+}
