@@ -1,4 +1,7 @@
+using NorraZo.Core.Commands;
+using NorraZo.Core.Geometry;
 using NorraZo.Core.Kinematics;
+using NorraZo.Core.Programs;
 using NorraZo.Core.RobotModel;
 
 namespace NorraZo.Tests;
@@ -14,4 +17,18 @@ internal static class TestRobots
     public static RobotDhParameters Ur5eDh() => new(Ur5eD, Ur5eA, UrAlpha);
 
     public static RobotKinematicDefinition Ur5e() => new("ur5e", "UR5e", Ur5eDh(), Array.Empty<RobotJointFrame>());
+
+    public static BakedRobotProgram SimpleProgram(string name = "Simple", string message = "Hello")
+    {
+        var start = new[] { 0.0, -1.2, 1.4, -1.7, -1.57, 0.3 };
+        var robot = Ur5e();
+        var startPose = Pose.FromMatrix(new UrKinematicsSolver(Ur5eKinematics()).Forward(start));
+        var commands = new Command[]
+        {
+            new JointMotionCommand(start, false, Speed.Default, name: "Start"),
+            new CartesianMotionCommand(new Pose(startPose.Position + new Vector3(0.05, 0, 0), startPose.Orientation), false, MotionType.MoveL, Speed.Default, name: "Move"),
+            new TextMessageCommand(message),
+        };
+        return NorraZo.Execution.Baking.RobotProgramBaker.Build(new RobotProgram(robot, commands, ProgramUnitScale.Meters, true, name)).BakedProgram;
+    }
 }

@@ -72,7 +72,7 @@ public sealed class SftpProgramTransferAdapter : IRobotProgramTransferAdapter
                     result.Message,
                     result.UrpRemotePath ?? uploadRequest.UrpRemotePath,
                     result.ScriptRemotePath ?? uploadRequest.ScriptRemotePath,
-                    attempted: true);
+                    hasPotentialPartialRemoteState: true);
         }
         catch (Exception error)
         {
@@ -80,7 +80,7 @@ public sealed class SftpProgramTransferAdapter : IRobotProgramTransferAdapter
                 "Could not upload program files: " + error.Message,
                 uploadRequest.UrpRemotePath,
                 uploadRequest.ScriptRemotePath,
-                attempted: true);
+                hasPotentialPartialRemoteState: true);
         }
     }
 }

@@ -164,7 +164,7 @@ namespace NorraZo.Execution.Remote.RTDE
                             }
 
                             samples.Add(new RecordedRobotStateSample(samples.Count, state));
-                            lastSavedControllerTimeSeconds = state.ControllerTimeSeconds;
+                            lastSavedControllerTimeSeconds = lastSavedControllerTimeSeconds + sampleIntervalSeconds > state.ControllerTimeSeconds - sampleIntervalSeconds ? lastSavedControllerTimeSeconds + sampleIntervalSeconds : state.ControllerTimeSeconds;
                             status = BuildRecordingStatus();
                             debug = localClient.LastConnectionDiagnostics;
                         }
@@ -207,7 +207,7 @@ namespace NorraZo.Execution.Remote.RTDE
                     var moreDebuggingInformation = localClient?.LastConnectionDiagnostics;
                     debug = !String.IsNullOrWhiteSpace(moreDebuggingInformation) ? $"{moreDebuggingInformation} | Exception: {ex}" : $"{ex}";
 
-                    status = $"RTDE error: {ex.Message}";
+                    status = cancellationToken.IsCancellationRequested ? $"Recording stopped. {samples.Count} sample(s)." : $"RTDE error: {ex.Message}";
                 }
             }
             finally

@@ -1,0 +1,8 @@
+namespace NorraZo.Execution.Remote.Dashboard
+{
+    public enum DashboardRobotSeries
+    {
+        ESeries,
+        CBSeries
+    }
+}

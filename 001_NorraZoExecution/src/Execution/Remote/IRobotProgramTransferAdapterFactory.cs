@@ -1,0 +1,7 @@
+namespace NorraZo.Execution.Remote
+{
+    public interface IRobotProgramTransferAdapterFactory
+    {
+        IRobotProgramTransferAdapter Create(RobotProgramTransport transport);
+    }
+}

@@ -1,0 +1,9 @@
+namespace NorraZo.Execution.Remote
+{
+    public enum RobotProgramDeliveryStageStatus
+    {
+        Succeeded,
+        Failed,
+        Skipped
+    }
+}

@@ -1,0 +1,8 @@
+namespace NorraZo.Execution.Remote
+{
+    public enum RobotProgramTransport
+    {
+        SecondaryTcp,
+        Sftp
+    }
+}

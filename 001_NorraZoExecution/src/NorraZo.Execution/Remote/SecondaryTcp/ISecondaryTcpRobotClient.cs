@@ -1,0 +1,7 @@
+namespace NorraZo.Execution.Remote.SecondaryTcp
+{
+    public interface ISecondaryTcpRobotClient
+    {
+        SecondaryTcpUploadResult SendProgram(string script);
+    }
+}

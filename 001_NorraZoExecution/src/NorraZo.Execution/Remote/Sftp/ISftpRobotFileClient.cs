@@ -1,0 +1,6 @@
+namespace NorraZo.Execution.Remote.Sftp;
+
+public interface ISftpRobotFileClient
+{
+    SftpUploadResult UploadProgramFiles(RobotProgramFileUploadRequest request);
+}

@@ -1,0 +1,8 @@
+namespace NorraZo.Execution.Remote
+{
+    public enum RobotStateRecordingPositionMode
+    {
+        Tcp = 0,
+        Joint = 1
+    }
+}

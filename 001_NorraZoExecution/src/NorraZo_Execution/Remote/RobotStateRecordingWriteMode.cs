@@ -1,0 +1,8 @@
+namespace NorraZo.Execution.Remote
+{
+    public enum RobotStateRecordingWriteMode
+    {
+        Overwrite = 0,
+        Append = 1
+    }
+}

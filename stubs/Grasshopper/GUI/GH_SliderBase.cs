@@ -1,0 +1,9 @@
+// Stand-in for the Grasshopper SDK: only the members NorraZo calls; not the real SDK.
+namespace Grasshopper.GUI.Base;
+
+public class GH_SliderBase
+{
+    public decimal Minimum { get; set; }
+    public decimal Maximum { get; set; } = 1M;
+    public decimal Value { get; set; }
+}

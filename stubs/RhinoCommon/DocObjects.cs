@@ -1,0 +1,41 @@
+// Stand-in for the Rhino SDK (RhinoCommon): only the members NorraZo calls; not the real SDK.
+using Rhino.Geometry;
+
+namespace Rhino.DocObjects;
+
+public class RhinoObject
+{
+    internal RhinoObject(GeometryBase geometry)
+    {
+        Geometry = geometry;
+    }
+
+    public GeometryBase Geometry { get; }
+}
+
+public class ObjectEnumeratorSettings
+{
+    public bool ActiveObjects { get; set; }
+    public bool HiddenObjects { get; set; }
+    public bool LockedObjects { get; set; }
+    public bool NormalObjects { get; set; }
+    public bool DeletedObjects { get; set; }
+}
+
+public enum TextHorizontalAlignment
+{
+    Left = 0,
+    Center = 1,
+    Right = 2
+}
+
+public enum TextVerticalAlignment
+{
+    Top = 0,
+    MiddleOfTop = 1,
+    BottomOfTop = 2,
+    Middle = 3,
+    MiddleOfBottom = 4,
+    Bottom = 5,
+    BottomOfBoundingBox = 6
+}
