@@ -5,10 +5,8 @@ namespace GH_IO.Serialization;
 
 public enum GH_Message_Type
 {
-    info,
-    remark,
-    warning,
-    error
+    remark = 1,
+    warning
 }
 
 public interface GH_IChunk

@@ -7,9 +7,6 @@ namespace Rhino.Display;
 
 public enum PointStyle
 {
-    Simple = 0,
-    ControlPoint = 1,
-    RoundControlPoint = 2,
     Circle = 6,
     RoundSimple = 16
 }

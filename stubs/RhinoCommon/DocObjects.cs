@@ -24,18 +24,10 @@ public class ObjectEnumeratorSettings
 
 public enum TextHorizontalAlignment
 {
-    Left = 0,
-    Center = 1,
-    Right = 2
+    Center = 1
 }
 
 public enum TextVerticalAlignment
 {
-    Top = 0,
-    MiddleOfTop = 1,
-    BottomOfTop = 2,
-    Middle = 3,
-    MiddleOfBottom = 4,
-    Bottom = 5,
-    BottomOfBoundingBox = 6
+    Middle = 3
 }

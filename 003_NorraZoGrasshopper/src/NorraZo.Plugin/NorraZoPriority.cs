@@ -1,4 +1,4 @@
-using Grasshopper.Instances;
+using static Grasshopper.Instances;
 using Grasshopper.Kernel;
 
 namespace NorraZo.Plugin;

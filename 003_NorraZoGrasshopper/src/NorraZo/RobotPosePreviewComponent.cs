@@ -163,7 +163,7 @@ namespace NorraZo.Grasshopper.Components
                 var poseResolver = GetPoseResolver(robot);
                 var toolKinematicState = ToolKinematicState.FromTool(tool);
                 var visualPoseState = poseResolver.ResolvePoseState(jointValues, toolKinematicState);
-                var meshKind = useCollisionMeshes ? RobotMeshKind.Collider : RobotMeshKind.Visual;
+                var meshKind = useCollisionMeshes ? RobotMeshKind.Collision : RobotMeshKind.Visual;
                 var labels = showJointAngles ? BuildJointAngleLabels(visualPoseState.JointPlanes, jointValues) : Array.Empty<JointAngleLabel>();
 
                 var previewTcp = visualPoseState.TcpPlane;

@@ -13,8 +13,7 @@ public enum GH_CanvasChannel
 public enum GH_ObjectResponse
 {
     Ignore,
-    Capture,
-    Release,
+    Release = 2,
     Handled
 }
 

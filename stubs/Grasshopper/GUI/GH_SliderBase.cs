@@ -4,6 +4,6 @@ namespace Grasshopper.GUI.Base;
 public class GH_SliderBase
 {
     public decimal Minimum { get; set; }
-    public decimal Maximum { get; set; } = 1M;
+    public decimal Maximum { get; set; }
     public decimal Value { get; set; }
 }

@@ -88,7 +88,7 @@ public sealed class RhinoRobotPoseResolver
         RobotMeshKind meshKind,
         IReadOnlyList<Rhino.Geometry.Transform> poseTransforms)
     {
-        IReadOnlyList<Rhino.Geometry.Mesh> buildMeshes = RhinoPoseMeshAssembler.BuildRobot(robot, poseTransforms, meshKind);
+        IReadOnlyList<RhinoPreviewMesh> buildMeshes = RhinoPoseMeshAssembler.BuildRobot(robot, poseTransforms, meshKind);
         return RhinoPoseMeshAssembler.CreateOutputCopies(buildMeshes);
     }
 

@@ -137,7 +137,7 @@ public sealed class CartesianMotionComponent : GH_Component
 
             foreach (var targetPlane in this.previewTargets)
             {
-                bounds.Union(MotionPreviewDrawing.GetPlaneBounds(targetPlane));
+                bounds.Union(MotionPreviewDrawing.GetPlaneBounds(targetPlane, axisLength: 20.0));
             }
 
             for (int i = 0; i < this.previewTargets.Count; i++)
@@ -147,7 +147,7 @@ public sealed class CartesianMotionComponent : GH_Component
 
             foreach (var relativeReferencePlane in this.previewRelativeReferences)
             {
-                bounds.Union(MotionPreviewDrawing.GetPlaneBounds(relativeReferencePlane));
+                bounds.Union(MotionPreviewDrawing.GetPlaneBounds(relativeReferencePlane, axisLength: 20.0));
             }
 
             return bounds;

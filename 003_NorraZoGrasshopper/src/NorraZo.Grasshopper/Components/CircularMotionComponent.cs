@@ -113,8 +113,8 @@ public sealed class CircularMotionComponent : GH_Component
     {
         get
         {
-            var bounds = MotionPreviewDrawing.GetPlaneBounds(this.previewVia);
-            bounds.Union(MotionPreviewDrawing.GetPlaneBounds(this.previewTarget));
+            var bounds = MotionPreviewDrawing.GetPlaneBounds(this.previewVia, axisLength: 20.0);
+            bounds.Union(MotionPreviewDrawing.GetPlaneBounds(this.previewTarget, axisLength: 20.0));
             bounds.Union(MotionPreviewDrawing.GetRadiusBounds(this.previewTarget.Origin, this.previewBlendRadius));
             return bounds;
         }

@@ -6,7 +6,6 @@ using Rhino.Geometry;
 using Rhino.Runtime;
 using NorraZo.Execution.Baking;
 using NorraZo.Core.Commands;
-using NorraZo.Core.Expressions;
 using NorraZo.Core.Geometry;
 using NorraZo.Core.Programs;
 using NorraZo.Core.Robots;

@@ -115,13 +115,13 @@ public sealed class DirectUploadComponent : RobotProgramUploadComponent
 
     private void AddLargeProgramMessage(RobotProgramScriptArtifact? artifact)
     {
-        if (artifact is not null && artifact.Guidance == RobotProgramExportGuidance.Full)
+        if (artifact is not null && artifact.Guidance == RobotProgramExportGuidance.PreferFileUpload)
         {
             AddRuntimeMessage(
                 global::Grasshopper.Kernel.GH_RuntimeMessageLevel.Warning,
                 "Large robot program detected, consider using FTP upload if you experience issues.");
         }
-        else if (artifact is not null && artifact.Guidance == RobotProgramExportGuidance.Simplified)
+        else if (artifact is not null && artifact.Guidance == RobotProgramExportGuidance.ConsiderFileUpload)
         {
             AddRuntimeMessage(
                 global::Grasshopper.Kernel.GH_RuntimeMessageLevel.Blank,

@@ -4,7 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
-using Grasshopper.Instances;
+using static Grasshopper.Instances;
 using Grasshopper.Kernel.Attributes;
 
 namespace NorraZo.Grasshopper.Components

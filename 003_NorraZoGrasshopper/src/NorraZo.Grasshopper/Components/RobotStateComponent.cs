@@ -115,7 +115,7 @@ public sealed class RobotStateComponent : RobotStateFeedbackComponent
             return;
         }
 
-        RobotStateReadResult result = readOperation.Read(new RobotStateReadRequest(ip, pollFrequencyHz));
+        RobotStateReadResult result = readOperation.Read(new RobotStateReadRequest(ip, pollFrequencyHz, RobotStateReadMode.Latest));
         ApplyReadResult(result, $"RTDE active {pollFrequencyHz:0.##} Hz", clearStateOnFailure: false);
         SetRobotStateOutputs(da, robotBaseFrame);
         ScheduleNextPoll();

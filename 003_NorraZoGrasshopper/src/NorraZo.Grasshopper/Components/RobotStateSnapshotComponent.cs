@@ -32,8 +32,8 @@ public sealed class RobotStateSnapshotComponent : RobotStateFeedbackComponent
                 "Reads one robot state on each Snapshot button press. " +
                 "Append retains all captured steps.",
             category: "SelteTor",
-            subcategory: "  Feedback",
-            initialFeedbackMessage: "No snapshot has been read.")
+            subCategory: "  Feedback",
+            initialStatus: "No snapshot has been read.")
     {
     }
 
@@ -153,7 +153,7 @@ public sealed class RobotStateSnapshotComponent : RobotStateFeedbackComponent
                         SnapshotFrequencyHz,
                         RobotStateReadMode.Snapshot));
 
-                ApplyReadResult(result, "RTDE snapshot");
+                ApplyReadResult(result, "RTDE snapshot", clearStateOnFailure: false);
                 return result.Succeeded ? result.State : null;
             });
 

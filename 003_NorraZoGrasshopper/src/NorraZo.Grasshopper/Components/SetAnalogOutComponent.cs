@@ -1,7 +1,6 @@
 using System.Drawing;
 using Grasshopper.Kernel;
 using NorraZo.Core.Commands;
-using NorraZo.Grasshopper.Param_Types;
 using NorraZo.Grasshopper.Parameters;
 using System;
 

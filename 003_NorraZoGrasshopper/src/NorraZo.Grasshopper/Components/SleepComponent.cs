@@ -1,7 +1,6 @@
 using Grasshopper.Kernel;
 using NorraZo.Core.Commands;
 using NorraZo.Grasshopper.Parameters;
-using NorraZo.Grasshopper.Param_Types;
 using System;
 
 namespace NorraZo.Grasshopper.Components

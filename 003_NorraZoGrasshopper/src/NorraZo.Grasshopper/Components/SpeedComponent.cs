@@ -1,6 +1,6 @@
 using Grasshopper.Kernel;
 using NorraZo.Core.Commands;
-using NorraZo.Grasshopper.Param_Types;
+using NorraZo.Grasshopper.Parameters;
 using System;
 
 namespace NorraZo.Grasshopper.Components

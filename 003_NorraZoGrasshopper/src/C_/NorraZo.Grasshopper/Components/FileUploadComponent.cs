@@ -174,8 +174,8 @@ public sealed class FileUploadComponent : RobotProgramUploadComponent, IGH_Varia
             uploadOptions.Urp,
             new RobotProgramDeliveryExecutionOptions(
                 loadProgram,
-                startWhenLoaded: false,
-                verifyStartedWithDashboard: false));
+                startProgram: false,
+                verifyProgramRunning: false));
 
         RobotProgramDeliveryResult result = DeliveryOperation.Deliver(deliveryRequest);
         LastUploadSucceeded = result.TransferSucceeded;
@@ -185,7 +185,7 @@ public sealed class FileUploadComponent : RobotProgramUploadComponent, IGH_Varia
         lastUrpPath = result.UrpRemotePath ?? string.Empty;
         lastScriptPath = result.ScriptRemotePath ?? string.Empty;
 
-        RobotProgramDeliveryStageResult loadStage = result.GetStage(RobotProgramDeliveryStage.ProgramLoad);
+        RobotProgramDeliveryStageResult loadStage = result.GetStage(RobotProgramDeliveryStage.Loaded);
         if (loadStage.Status == RobotProgramDeliveryStageStatus.Failed)
         {
             AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, loadStage.Message);

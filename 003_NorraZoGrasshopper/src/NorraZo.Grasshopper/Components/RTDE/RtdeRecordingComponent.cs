@@ -4,7 +4,7 @@ using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using NorraZo.Execution.Remote;
 using NorraZo.Execution.Remote.RTDE;
-using NorraZo.Grasshopper.Param_Types;
+using NorraZo.Grasshopper.Parameters;
 using System;
 using System.Linq;
 using Grasshopper;
