@@ -23,6 +23,10 @@ public struct BoundingBox
 
     public static BoundingBox Empty => new BoundingBox(new Point3d(1.0, 0.0, 0.0), new Point3d(-1.0, 0.0, 0.0));
 
+    public Point3d Min => min;
+
+    public Point3d Max => max;
+
     public bool IsValid => min.IsValid && max.IsValid && min.X <= max.X && min.Y <= max.Y && min.Z <= max.Z;
 
     public void Union(BoundingBox other)
