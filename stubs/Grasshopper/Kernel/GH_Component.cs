@@ -97,12 +97,16 @@ public abstract class GH_Component : GH_ActiveObject, IGH_Component
         var result = base.Write(writer);
         for (var index = 0; index < Params.Input.Count; index++)
         {
-            result &= Params.Input[index].Write(writer.CreateChunk("param_input", index));
+            var chunk = writer.CreateChunk("param_input", index);
+            chunk.SetString("TypeName", Params.Input[index].GetType().AssemblyQualifiedName);
+            result &= Params.Input[index].Write(chunk);
         }
 
         for (var index = 0; index < Params.Output.Count; index++)
         {
-            result &= Params.Output[index].Write(writer.CreateChunk("param_output", index));
+            var chunk = writer.CreateChunk("param_output", index);
+            chunk.SetString("TypeName", Params.Output[index].GetType().AssemblyQualifiedName);
+            result &= Params.Output[index].Write(chunk);
         }
 
         return result;
@@ -111,6 +115,12 @@ public abstract class GH_Component : GH_ActiveObject, IGH_Component
     public override bool Read(GH_IReader reader)
     {
         var result = base.Read(reader);
+        if (this is IGH_VariableParameterComponent)
+        {
+            RestoreParameters(reader, "param_input", Params.Input, Params.RegisterInputParam);
+            RestoreParameters(reader, "param_output", Params.Output, Params.RegisterOutputParam);
+        }
+
         for (var index = 0; index < Params.Input.Count; index++)
         {
             var chunk = reader.FindChunk("param_input", index);
@@ -124,6 +134,19 @@ public abstract class GH_Component : GH_ActiveObject, IGH_Component
         }
 
         return result;
+    }
+
+    // The real SDK recreates the saved parameters of a variable parameter component from their type ids.
+    private static void RestoreParameters(GH_IReader reader, string name, List<IGH_Param> parameters, Func<IGH_Param, int, bool> register)
+    {
+        for (var index = 0; reader.FindChunk(name, index) is { } chunk; index++)
+        {
+            var type = Type.GetType(chunk.GetString("TypeName"))!;
+            if (index >= parameters.Count || parameters[index].GetType() != type)
+            {
+                register((IGH_Param)Activator.CreateInstance(type), index);
+            }
+        }
     }
 
     public class GH_InputParamManager

@@ -180,7 +180,7 @@ public sealed class FileUploadComponent : RobotProgramUploadComponent, IGH_Varia
         RobotProgramDeliveryResult result = DeliveryOperation.Deliver(deliveryRequest);
         LastUploadSucceeded = result.TransferSucceeded;
         LastStatus = string.Join(" ", System.Linq.Enumerable.Select(
-            System.Linq.Enumerable.Where(result.Stages, stage => stage.Status != RobotProgramDeliveryStageStatus.Succeeded),
+            System.Linq.Enumerable.Where(result.Stages, stage => stage.Status != RobotProgramDeliveryStageStatus.Skipped),
             stage => stage.Message));
         lastUrpPath = result.UrpRemotePath ?? string.Empty;
         lastScriptPath = result.ScriptRemotePath ?? string.Empty;
