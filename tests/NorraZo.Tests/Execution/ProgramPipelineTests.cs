@@ -29,13 +29,13 @@ public class ProgramPipelineTests
         {
             new JointMotionCommand(StartJoints, false, Speed.Default, Tool, name: "Start"),
             new CartesianMotionCommand(linear, false, MotionType.MoveL, Speed.Default, Tool, 0.02, name: "Linear"),
-            new CartesianMotionCommand(joint, false, MotionType.MoveJ, Speed.Default, Tool, name: "Joint"),
+            new CartesianMotionCommand(joint, false, MotionType.MoveJ, Speed.Default, Tool, 0.02, name: "Joint"),
+            new CircularMotionCommand(via, end, false, Speed.Default, tool: Tool, name: "Arc"),
             new CommandGroup(new Command[]
             {
                 new SetAnalogOutCommand(0, AnalogOutputDomain.Voltage, 5.0),
                 new SleepCommand(0.5),
             }),
-            new CircularMotionCommand(via, end, false, Speed.Default, tool: Tool, name: "Arc"),
             new PopupCommand("Done"),
         };
         return (new RobotProgram(robot, commands, ProgramUnitScale.Meters, true, "Pipeline"), new[] { start, linear, joint, end });
@@ -79,6 +79,12 @@ public class ProgramPipelineTests
         Assert.True((last.ToolPose.Position - targets[3].Position).Length < 1e-6);
         Assert.NotEqual(first.Joints, middle.Joints);
         Assert.NotEqual(last.Joints, middle.Joints);
+        foreach (var segment in baked.MotionSegments.Take(baked.MotionSegments.Count - 1))
+        {
+            var before = simulation.Sample(segment.NormalizedEnd - 1e-7).ToolPose.Position;
+            var after = simulation.Sample(segment.NormalizedEnd + 1e-7).ToolPose.Position;
+            Assert.True((after - before).Length < 1e-3, $"TCP jumps {(after - before).Length} m after segment {segment.SegmentIndex} of command {segment.CommandIndex}");
+        }
         Assert.Equal(RobotIoAnalogSignalType.Voltage, last.IoState.StandardAnalogOutputTypes[0]);
         Assert.Equal(5.0, last.IoState.StandardAnalogOutputs[0]);
 

@@ -959,6 +959,11 @@ public static class RobotProgramBaker
                     joints = InterpolateJoints(segment.StartJoints, segment.EndJoints, clampedFraction);
                 }
             }
+            else if (segment.JointPath is not null)
+            {
+                joints = segment.JointPath.Sample(clampedFraction);
+                targetPose = resolver.SolveForwardPose(joints, step.ActiveTool);
+            }
             else
             {
                 double[] seedJoints;
