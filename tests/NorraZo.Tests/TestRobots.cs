@@ -3,6 +3,7 @@ using NorraZo.Core.Geometry;
 using NorraZo.Core.Kinematics;
 using NorraZo.Core.Programs;
 using NorraZo.Core.RobotModel;
+using NorraZo.Stubs;
 
 namespace NorraZo.Tests;
 
@@ -30,5 +31,28 @@ internal static class TestRobots
             new TextMessageCommand(message),
         };
         return NorraZo.Execution.Baking.RobotProgramBaker.Build(new RobotProgram(robot, commands, ProgramUnitScale.Meters, true, name)).BakedProgram;
+    }
+
+    public static readonly double[] ControllerJoints = { 0.1, -1.2, 1.3, -1.4, -1.5, 0.6 };
+
+    /// <summary>Starts the robot controller stand-in on 127.0.0.1 with known joints, speeds, poses and IO.</summary>
+    public static UrControllerStandIn StartController(string programsFolder = "")
+    {
+        var controller = new UrControllerStandIn(new UrControllerStandInSettings
+        {
+            ProgramsFolder = programsFolder,
+            JointValues = ControllerJoints,
+            JointSpeeds = new[] { 0.01, 0.02, 0.03, 0.04, 0.05, 0.06 },
+            TcpPose = new[] { 0.1, -0.4, 0.3, 0, Math.PI, 0 },
+            TcpSpeed = new[] { 0.1, 0.2, 0.3, 0.4, 0.5, 0.6 },
+            TcpOffset = new[] { 0, 0, 0.1, 0, 0, 0 },
+            ElbowVelocity = new[] { 0.01, 0.02, 0.03 },
+            DigitalInputBits = 0b101,
+            DigitalOutputBits = 0b10,
+            AnalogIoTypes = 0b0110,
+            StandardAnalogInput0 = 4.5,
+        }) { Log = null };
+        controller.Start();
+        return controller;
     }
 }

@@ -1,11 +1,9 @@
-using System.Drawing;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using NorraZo.Core.Commands;
 using NorraZo.Core.Geometry;
 using NorraZo.Core.Tools;
 using NorraZo.Grasshopper.Components;
-using Rhino.Display;
 using Rhino.Geometry;
 using Xunit;
 
@@ -248,13 +246,5 @@ public class CommandComponentTests
         Assert.Equal(x, pose.Position.X, 9);
         Assert.Equal(y, pose.Position.Y, 9);
         Assert.Equal(z, pose.Position.Z, 9);
-    }
-
-    private sealed class PreviewArgs : IGH_PreviewArgs
-    {
-        public DisplayPipeline Display { get; } = new();
-        public RhinoViewport Viewport => Display.Viewport;
-        public DisplayMaterial ShadeMaterial { get; } = new(Color.White, 0);
-        public DisplayMaterial ShadeMaterial_Selected { get; } = new(Color.Yellow, 0);
     }
 }

@@ -1,7 +1,9 @@
+using System.Drawing;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
 using Rhino;
+using Rhino.Display;
 using Rhino.Geometry;
 using Xunit;
 
@@ -56,4 +58,13 @@ internal sealed class GhHost
     public static IList<string> Warnings(GH_Component component) => component.RuntimeMessages(GH_RuntimeMessageLevel.Warning);
 
     public static Plane PlaneAt(double x, double y, double z) => new(new Point3d(x, y, z), new Vector3d(1, 0, 0), new Vector3d(0, 1, 0));
+}
+
+/// <summary>The viewport arguments Grasshopper hands to a component's preview.</summary>
+internal sealed class PreviewArgs : IGH_PreviewArgs
+{
+    public DisplayPipeline Display { get; } = new();
+    public RhinoViewport Viewport => Display.Viewport;
+    public DisplayMaterial ShadeMaterial { get; } = new(Color.White, 0);
+    public DisplayMaterial ShadeMaterial_Selected { get; } = new(Color.Yellow, 0);
 }

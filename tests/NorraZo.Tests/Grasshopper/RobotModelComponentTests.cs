@@ -9,7 +9,6 @@ using NorraZo.Core.Tools;
 using NorraZo.Grasshopper.Components;
 using NorraZo.RhinoIntegration;
 using Rhino;
-using Rhino.Display;
 using Rhino.Geometry;
 using Xunit;
 
@@ -244,13 +243,5 @@ public class RobotModelComponentTests
         public bool Equals(double x, double y) => Math.Abs(x - y) <= tolerance;
 
         public int GetHashCode(double value) => 0;
-    }
-
-    private sealed class PreviewArgs : IGH_PreviewArgs
-    {
-        public DisplayPipeline Display { get; } = new();
-        public RhinoViewport Viewport => Display.Viewport;
-        public DisplayMaterial ShadeMaterial { get; } = new(Color.White, 0);
-        public DisplayMaterial ShadeMaterial_Selected { get; } = new(Color.Yellow, 0);
     }
 }

@@ -16,27 +16,8 @@ namespace NorraZo.Tests.Grasshopper;
 [Collection(RobotControllerCollection.Name)]
 public class RobotSendFeedbackComponentTests
 {
-    private static readonly double[] Joints = { 0.1, -1.2, 1.3, -1.4, -1.5, 0.6 };
+    private static readonly double[] Joints = TestRobots.ControllerJoints;
 
-    private static UrControllerStandIn StartController(string programsFolder = "")
-    {
-        var controller = new UrControllerStandIn(new UrControllerStandInSettings
-        {
-            ProgramsFolder = programsFolder,
-            JointValues = Joints,
-            JointSpeeds = new[] { 0.01, 0.02, 0.03, 0.04, 0.05, 0.06 },
-            TcpPose = new[] { 0.1, -0.4, 0.3, 0, Math.PI, 0 },
-            TcpSpeed = new[] { 0.1, 0.2, 0.3, 0.4, 0.5, 0.6 },
-            TcpOffset = new[] { 0, 0, 0.1, 0, 0, 0 },
-            ElbowVelocity = new[] { 0.01, 0.02, 0.03 },
-            DigitalInputBits = 0b101,
-            DigitalOutputBits = 0b10,
-            AnalogIoTypes = 0b0110,
-            StandardAnalogInput0 = 4.5,
-        }) { Log = null };
-        controller.Start();
-        return controller;
-    }
 
     /// <summary>Select Robot (ur5e) → Joint Motion → Cartesian Motion (50 mm relative MoveL) → Create Program, plus any extra commands.</summary>
     private static CreateProgramComponent CreateProgram(GhHost host, GH_Component? extraCommands = null)
@@ -101,7 +82,7 @@ public class RobotSendFeedbackComponentTests
     [Fact]
     public void DirectUploadSendsTheProgramOnceOnTheRisingEdgeOfUpload()
     {
-        using var controller = StartController();
+        using var controller = TestRobots.StartController();
         var host = new GhHost();
         var program = CreateProgram(host);
         var upload = host.Add(new DirectUploadComponent());
@@ -127,7 +108,7 @@ public class RobotSendFeedbackComponentTests
     [Fact]
     public void DirectUploadHintsAtFileUploadForALargeProgramAndReportsAnUnreachableRobot()
     {
-        using var controller = StartController();
+        using var controller = TestRobots.StartController();
         var host = new GhHost();
         var sleeps = host.Add(new SleepComponent());
         host.Set(sleeps, 0, Enumerable.Repeat((object)0.01, 2100).ToArray());
@@ -154,7 +135,7 @@ public class RobotSendFeedbackComponentTests
     public void FileUploadPutsTheProgramOnTheRobotLoadsItAndShowsThePopup()
     {
         using var ssh = new SshServer();
-        using var controller = StartController(ssh.ProgramsFolder);
+        using var controller = TestRobots.StartController(ssh.ProgramsFolder);
         var host = new GhHost();
         var program = CreateProgram(host);
         var menuSet = new FileUploadComponent();
@@ -200,7 +181,7 @@ public class RobotSendFeedbackComponentTests
     public void FileUploadReportsAWrongPassword()
     {
         using var ssh = new SshServer();
-        using var controller = StartController(ssh.ProgramsFolder);
+        using var controller = TestRobots.StartController(ssh.ProgramsFolder);
         var host = new GhHost();
         var program = CreateProgram(host);
         var upload = new FileUploadComponent();
@@ -224,7 +205,7 @@ public class RobotSendFeedbackComponentTests
     [Fact]
     public void RobotStateMonitorReadsTheRobotContinuouslyWhileActive()
     {
-        using var controller = StartController();
+        using var controller = TestRobots.StartController();
         var host = new GhHost();
         var monitor = host.Add(new RobotStateComponent());
         host.Set(monitor, 0, "127.0.0.1");
@@ -295,7 +276,7 @@ public class RobotSendFeedbackComponentTests
     [Fact]
     public void IoStateSplitsTheMonitoredRobotIo()
     {
-        using var controller = StartController();
+        using var controller = TestRobots.StartController();
         var host = new GhHost();
         var monitor = host.Add(new RobotStateComponent());
         host.Set(monitor, 0, "127.0.0.1");
@@ -317,7 +298,7 @@ public class RobotSendFeedbackComponentTests
     [Fact]
     public void RobotStateSnapshotKeepsOneBranchPerSnapshot()
     {
-        using var controller = StartController();
+        using var controller = TestRobots.StartController();
         var host = new GhHost();
         var snapshot = host.Add(new RobotStateSnapshotComponent());
         host.Set(snapshot, 0, "127.0.0.1");
@@ -363,7 +344,7 @@ public class RobotSendFeedbackComponentTests
     [Fact]
     public void PositionRecordingRecordsJointsOrTcpPlanesWhileRecordIsTrue()
     {
-        using var controller = StartController();
+        using var controller = TestRobots.StartController();
         var host = new GhHost();
         var recording = host.Add(new RtdeRecordingComponent());
         var lists = host.Document.Objects.OfType<GH_ValueList>().ToArray();

@@ -1,5 +1,4 @@
 using NorraZo.Execution.Remote;
-using NorraZo.Stubs;
 using Xunit;
 
 namespace NorraZo.Tests.Remote;
@@ -7,23 +6,10 @@ namespace NorraZo.Tests.Remote;
 [Collection(RobotControllerCollection.Name)]
 public class RemoteJobsTests
 {
-    private static UrControllerStandIn StartController(string programsFolder = "")
-    {
-        var controller = new UrControllerStandIn(new UrControllerStandInSettings
-        {
-            ProgramsFolder = programsFolder,
-            DigitalInputBits = 0b101,
-            DigitalOutputBits = 0b10,
-            JointValues = new[] { 0.1, -1.2, 1.3, -1.4, -1.5, 0.6 },
-        }) { Log = null };
-        controller.Start();
-        return controller;
-    }
-
     [Fact]
     public void DirectUploadSendsTheExportedScriptToTheSecondaryInterface()
     {
-        using var controller = StartController();
+        using var controller = TestRobots.StartController();
 
         var result = new RobotProgramDeliveryOperation().Deliver(RobotProgramDeliveryRequest.ForSecondaryTcp(TestRobots.SimpleProgram(), "127.0.0.1"));
 
@@ -37,7 +23,7 @@ public class RemoteJobsTests
     public void FileUploadPutsBothFilesOnTheRobotAndLoadsTheProgram()
     {
         using var ssh = new SshServer();
-        using var controller = StartController(ssh.ProgramsFolder);
+        using var controller = TestRobots.StartController(ssh.ProgramsFolder);
         var operation = new RobotProgramDeliveryOperation();
         RobotProgramDeliveryRequest Request(string password) => RobotProgramDeliveryRequest.ForSftp(
             TestRobots.SimpleProgram("Cell Demo"), "127.0.0.1", password, ssh.Port, string.Empty,
@@ -80,7 +66,7 @@ public class RemoteJobsTests
     [Fact]
     public void RobotStateIsReadThroughDashboardAndRtdeAndSnapshotsKeepIt()
     {
-        using var controller = StartController();
+        using var controller = TestRobots.StartController();
         using var operation = new RobotStateReadOperation();
 
         var result = operation.Read(new RobotStateReadRequest("127.0.0.1", 10, RobotStateReadMode.Latest));
@@ -124,7 +110,7 @@ public class RemoteJobsTests
     [Fact]
     public void RecordingSamplesAtTheRequestedRateUntilStopped()
     {
-        using var controller = StartController();
+        using var controller = TestRobots.StartController();
         using var session = new RobotStateRecordingSession();
         RobotStateRecordingUpdate Update(bool record) => session.Update(new RobotStateRecordingRequest(
             "127.0.0.1", RobotStateRecordingPositionMode.Joint, RobotStateRecordingWriteMode.Overwrite, 20, record, 0));
