@@ -111,4 +111,19 @@ public class ProgramPipelineTests
         Assert.False(result.BakedProgram.IsValidForExecution);
         Assert.Contains(result.BlockingDiagnostics, diagnostic => diagnostic.Contains("\"Too far\""));
     }
+
+    [Fact]
+    public void ProgramOfOnlyAnInitialJointTargetSimulatesStandingAtIt()
+    {
+        var program = new RobotProgram(TestRobots.Ur5e(), new Command[]
+        {
+            new JointMotionCommand(StartJoints, false, Speed.Default, name: "Start"),
+            new SetDigitalOutCommand(1, true),
+        }, ProgramUnitScale.Meters, true);
+
+        var sample = new ProgramSimulation(RobotProgramBaker.Build(program).BakedProgram).Sample(0.5);
+
+        Assert.Equal(StartJoints, sample.Joints);
+        Assert.Equal("Start", sample.Segment.CommandName);
+    }
 }
