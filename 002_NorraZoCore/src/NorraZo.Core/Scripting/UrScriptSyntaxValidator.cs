@@ -38,7 +38,7 @@ public static class UrScriptSyntaxValidator
             {
                 blocks.Push((keyword, lineNumber));
             }
-            else if (keyword == "end" && code == "end")
+            else if (code == "end")
             {
                 if (blocks.Count == 0)
                 {
