@@ -92,7 +92,7 @@ public class CoreRulesTests
     {
         var good = UrScriptSyntaxValidator.Validate(new[]
         {
-            "def prog():", "  if get_digital_in(0):", "    popup(\"a # b\")", "  end", "end"
+            "def prog():", "  if_count = 1", "  if get_digital_in(0):", "    popup(\"a # b\")", "  end", "end"
         });
         Assert.True(good.IsValid);
 

@@ -28,7 +28,7 @@ public static class UrScriptSyntaxValidator
                 continue;
             }
 
-            var keyword = new string(code.TakeWhile(char.IsLetter).ToArray());
+            var keyword = new string(code.TakeWhile(character => char.IsLetterOrDigit(character) || character == '_').ToArray());
             if (HeaderKeywords.Contains(keyword) && !code.EndsWith(":", StringComparison.Ordinal))
             {
                 diagnostics.Add(new UrScriptSyntaxDiagnostic(lineNumber, $"'{keyword}' block header is missing its colon."));
