@@ -30,7 +30,7 @@ public class ProgramPipelineTests
             new JointMotionCommand(StartJoints, false, Speed.Default, Tool, name: "Start"),
             new CartesianMotionCommand(linear, false, MotionType.MoveL, Speed.Default, Tool, 0.02, name: "Linear"),
             new CartesianMotionCommand(joint, false, MotionType.MoveJ, Speed.Default, Tool, 0.02, name: "Joint"),
-            new CircularMotionCommand(via, end, false, Speed.Default, tool: Tool, name: "Arc"),
+            new CircularMotionCommand(via, end, false, new Speed(0.2, 2.2, 1.0, 1.4, timeValue: 2.0), tool: Tool, name: "Arc"),
             new CommandGroup(new Command[]
             {
                 new SetAnalogOutCommand(0, AnalogOutputDomain.Voltage, 5.0),
@@ -58,7 +58,7 @@ public class ProgramPipelineTests
         var script = string.Join("\n", new UrScriptProgramExporter().ExportLines(baked));
         Assert.Contains("movel(", script);
         Assert.Contains("movej(", script);
-        Assert.Contains("movec(", script);
+        Assert.DoesNotContain(", t=", script.Split('\n').Single(line => line.Contains("movec(")));
         Assert.Contains("set_tcp(", script);
         Assert.Contains("set_analog_outputdomain(0, 1)", script);
         Assert.Contains("sleep(0.5", script);

@@ -1,4 +1,5 @@
 using NorraZo.Execution.Remote;
+using NorraZo.Execution.Remote.RTDE;
 using Xunit;
 
 namespace NorraZo.Tests.Remote;
@@ -126,5 +127,24 @@ public class RemoteJobsTests
         Assert.Equal(controller.Settings.JointValues, stopped.Samples[0].State.ActualJoints);
         Thread.Sleep(300);
         Assert.Equal(stopped.Samples.Length, Update(false).Samples.Length);
+
+        using var recorder = new RtdeRobotStateRecorder("127.0.0.1", 20);
+        recorder.Start();
+        for (var restart = 0; restart < 40; restart++)
+        {
+            Thread.Sleep(20);
+            recorder.Stop();
+            recorder.Start();
+            Thread.Sleep(20);
+            Assert.True(recorder.IsRecording, recorder.Status);
+        }
+
+        using var unreachable = new RobotStateRecordingSession();
+        RobotStateRecordingUpdate UpdateUnreachable(bool record) => unreachable.Update(new RobotStateRecordingRequest(
+            "127.0.0.9", RobotStateRecordingPositionMode.Joint, RobotStateRecordingWriteMode.Overwrite, 20, record, 0));
+        UpdateUnreachable(true);
+        Thread.Sleep(500);
+        Assert.Equal("RTDE error", UpdateUnreachable(true).DisplayMessage);
+        Assert.False(UpdateUnreachable(false).IsRecording);
     }
 }

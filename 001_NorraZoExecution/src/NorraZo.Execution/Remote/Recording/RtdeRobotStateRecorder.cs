@@ -82,7 +82,18 @@ namespace NorraZo.Execution.Remote.RTDE
                 tokenSource = new CancellationTokenSource();
                 cancellationTokenSource = tokenSource;
                 recordingTask = Task.Run(() => RecordLoop(tokenSource.Token));
-                recordingTask.ContinueWith(_ => tokenSource.Dispose(), TaskScheduler.Default);
+                recordingTask.ContinueWith(_ =>
+                {
+                    lock (syncRoot)
+                    {
+                        if (ReferenceEquals(cancellationTokenSource, tokenSource))
+                        {
+                            cancellationTokenSource = null;
+                        }
+
+                        tokenSource.Dispose();
+                    }
+                }, TaskScheduler.Default);
             }
         }
 
@@ -105,9 +116,10 @@ namespace NorraZo.Execution.Remote.RTDE
                 {
                     status = $"Recording stopped. {samples.Count} sample(s).";
                 }
+
+                localCancellationTokenSource?.Cancel();
             }
 
-            localCancellationTokenSource?.Cancel();
             localClient?.Dispose();
         }
 
@@ -185,6 +197,11 @@ namespace NorraZo.Execution.Remote.RTDE
                         client = null;
                     }
 
+                    if (cancellationToken.IsCancellationRequested && isRecording)
+                    {
+                        return;
+                    }
+
                     isRecording = false;
 
                     if (cancellationToken.IsCancellationRequested)
@@ -200,6 +217,11 @@ namespace NorraZo.Execution.Remote.RTDE
                     if (ReferenceEquals(client, localClient))
                     {
                         client = null;
+                    }
+
+                    if (cancellationToken.IsCancellationRequested && isRecording)
+                    {
+                        return;
                     }
 
                     isRecording = false;

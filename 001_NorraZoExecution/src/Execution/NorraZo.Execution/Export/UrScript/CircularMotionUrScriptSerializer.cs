@@ -23,7 +23,7 @@ namespace NorraZo.Execution.Export.UrScript
             var targetExpression = FormatTargetExpression(circularMotion.Target, circularMotion.IsRelative, context);
             var blendRadius = UrScriptCommandSerializationHelpers.ResolveBlendRadius(circularMotion, context);
 
-            var motionLine = $"{function}({viaExpression}, {targetExpression}, a={UrScriptValueFormatter.FormatNumber(circularMotion.Speed.LinearMotion.Acceleration, context)}, v={UrScriptValueFormatter.FormatNumber(circularMotion.Speed.LinearMotion.Velocity, context)}{UrScriptCommandSerializationHelpers.FormatTimeOverride(circularMotion.Speed.TimeValue, context)}{FormatBlend(blendRadius, context)}, mode={(int)circularMotion.OrientationMode})";
+            var motionLine = $"{function}({viaExpression}, {targetExpression}, a={UrScriptValueFormatter.FormatNumber(circularMotion.Speed.LinearMotion.Acceleration, context)}, v={UrScriptValueFormatter.FormatNumber(circularMotion.Speed.LinearMotion.Velocity, context)}{FormatBlend(blendRadius, context)}, mode={(int)circularMotion.OrientationMode})";
 
             foreach (var line in UrScriptCommandSerializationHelpers.ApplyMotionEnvelope(circularMotion, motionLine, context))
                 yield return line;
