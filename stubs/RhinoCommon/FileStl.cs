@@ -52,6 +52,8 @@ public static class FileStl
             mesh.Faces.Items.Add(face);
         }
 
+        // Like Rhino, the file's coordinates are taken in STLModelUnits and scaled to the document's units.
+        mesh.Transform(Transform.Scale(Point3d.Origin, RhinoMath.UnitScale(options.STLModelUnits, doc.ModelUnitSystem)));
         foreach (var part in options.SplitDisjointMeshes ? Split(mesh) : new[] { mesh })
         {
             doc.Objects.Add(part);

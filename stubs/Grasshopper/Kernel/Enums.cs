@@ -30,6 +30,11 @@ public enum GH_RuntimeMessageLevel
     Error
 }
 
+public enum GH_DocumentContext
+{
+    Close = 4
+}
+
 public enum GH_GetterResult
 {
     cancel = 1

@@ -59,6 +59,10 @@ public abstract class GH_DocumentObject : GH_InstanceDescription, IGH_DocumentOb
     {
     }
 
+    public virtual void DocumentContextChanged(GH_Document document, GH_DocumentContext context)
+    {
+    }
+
     public GH_Document? OnPingDocument() => Document ?? Owner?.OnPingDocument();
 
     public virtual void ExpireSolution(bool recompute)

@@ -124,7 +124,7 @@ public sealed class DirectUploadComponent : RobotProgramUploadComponent
         else if (artifact is not null && artifact.Guidance == RobotProgramExportGuidance.ConsiderFileUpload)
         {
             AddRuntimeMessage(
-                global::Grasshopper.Kernel.GH_RuntimeMessageLevel.Blank,
+                global::Grasshopper.Kernel.GH_RuntimeMessageLevel.Remark,
                 "Large robot program detected, consider using FTP upload if you experience issues.");
         }
     }

@@ -128,6 +128,17 @@ public sealed class RobotStateComponent : RobotStateFeedbackComponent
         base.RemovedFromDocument(document);
     }
 
+    public override void DocumentContextChanged(GH_Document document, GH_DocumentContext context)
+    {
+        if (context == GH_DocumentContext.Close)
+        {
+            pollSchedulePending = false;
+            readOperation.Dispose();
+        }
+
+        base.DocumentContextChanged(document, context);
+    }
+
     protected override Bitmap Icon => Plugin.PlaceholderIconFactory.CreateComponentIcon("Robot State Monitor_24x24.png", "St");
 
     public override GH_Exposure Exposure => GH_Exposure.secondary;

@@ -153,15 +153,16 @@ internal static class RobotModelDatabase
                     Directory.CreateDirectory(destinationDirectory);
                 }
 
-                if (File.Exists(destinationPath))
+                using Stream stream = assembly.GetManifestResourceStream(resource.ResourceName)
+                    ?? throw new InvalidOperationException($"Embedded robot resource not found: {resource.ResourceName}");
+                using MemoryStream content = new();
+                stream.CopyTo(content);
+                if (File.Exists(destinationPath) && File.ReadAllBytes(destinationPath).SequenceEqual(content.ToArray()))
                 {
                     continue;
                 }
 
-                using Stream stream = assembly.GetManifestResourceStream(resource.ResourceName)
-                    ?? throw new InvalidOperationException($"Embedded robot resource not found: {resource.ResourceName}");
-                using FileStream output = File.Create(destinationPath);
-                stream.CopyTo(output);
+                File.WriteAllBytes(destinationPath, content.ToArray());
             }
 
             return modelRoot;

@@ -353,7 +353,7 @@ internal static class RobotUrdfLoader
             return null;
         }
 
-        var firstName = linkTransforms.OrderBy(item => item.Key, StringComparer.Ordinal).First();
+        var firstName = linkTransforms.First();
         var origin = Point3d.Origin;
         origin.Transform(firstName.Value);
 
@@ -446,9 +446,9 @@ internal static class RobotUrdfLoader
         using var document = RhinoDoc.CreateHeadless(null)
             ?? throw new InvalidOperationException("Unable to create a headless Rhino document for mesh import.");
 
-        if (document.ModelUnitSystem != targetUnitSystem)
+        if (document.ModelUnitSystem != UnitSystem.Meters)
         {
-            document.AdjustModelUnitSystem(targetUnitSystem, false);
+            document.AdjustModelUnitSystem(UnitSystem.Meters, false);
         }
 
         if (!ImportMeshFile(meshPath, document, out var fallbackDescription))

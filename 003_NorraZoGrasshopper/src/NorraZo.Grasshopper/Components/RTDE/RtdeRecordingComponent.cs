@@ -191,6 +191,17 @@ namespace NorraZo.Grasshopper.Components
             base.RemovedFromDocument(document);
         }
 
+        public override void DocumentContextChanged(GH_Document document, GH_DocumentContext context)
+        {
+            if (context == GH_DocumentContext.Close)
+            {
+                schedulePending = false;
+                recordingSession.Dispose();
+            }
+
+            base.DocumentContextChanged(document, context);
+        }
+
         public override void AddedToDocument(GH_Document document)
         {
             base.AddedToDocument(document);

@@ -39,13 +39,17 @@ internal sealed class IoStateComponentAttributes : GH_ComponentAttributes
     protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
     {
         base.Render(canvas, graphics, channel);
+        var owner = (IoStateComponent)Owner;
+        if (channel == GH_CanvasChannel.Objects)
+        {
+            DrawOutputGroupDividers(graphics, owner);
+        }
+
         if (channel != GH_CanvasChannel.Wires)
         {
             return;
         }
 
-        var owner = (IoStateComponent)Owner;
-        DrawOutputGroupDividers(graphics, owner);
         DrawIoPanel(graphics, owner.LastIoState);
     }
 
