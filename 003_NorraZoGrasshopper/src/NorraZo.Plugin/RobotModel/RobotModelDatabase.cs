@@ -157,12 +157,13 @@ internal static class RobotModelDatabase
                     ?? throw new InvalidOperationException($"Embedded robot resource not found: {resource.ResourceName}");
                 using MemoryStream content = new();
                 stream.CopyTo(content);
-                if (File.Exists(destinationPath) && File.ReadAllBytes(destinationPath).SequenceEqual(content.ToArray()))
+                byte[] bytes = content.ToArray();
+                if (File.Exists(destinationPath) && File.ReadAllBytes(destinationPath).SequenceEqual(bytes))
                 {
                     continue;
                 }
 
-                File.WriteAllBytes(destinationPath, content.ToArray());
+                File.WriteAllBytes(destinationPath, bytes);
             }
 
             return modelRoot;

@@ -413,7 +413,7 @@ internal static class RobotUrdfLoader
             try
             {
                 var meshPath = ResolveMeshPath(modelEntry, meshReference.Source);
-                foreach (var loadedMesh in LoadMeshFile(meshPath, targetUnitSystem))
+                foreach (var loadedMesh in LoadMeshFile(meshPath))
                 {
                     var transformed = loadedMesh.DuplicateMesh();
                     transformed.Transform(linkTransform * meshReference.Origin);
@@ -430,15 +430,14 @@ internal static class RobotUrdfLoader
         return results;
     }
 
-    private static Mesh[] LoadMeshFile(string meshPath, UnitSystem targetUnitSystem)
+    private static Mesh[] LoadMeshFile(string meshPath)
     {
         if (!File.Exists(meshPath))
         {
             throw new FileNotFoundException("Mesh file not found: " + meshPath, meshPath);
         }
 
-        var cacheKey = $"{meshPath}|{targetUnitSystem}";
-        if (MeshCache.TryGetValue(cacheKey, out var cachedMeshes))
+        if (MeshCache.TryGetValue(meshPath, out var cachedMeshes))
         {
             return cachedMeshes.Select(mesh => mesh.DuplicateMesh()).ToArray();
         }
@@ -465,7 +464,7 @@ internal static class RobotUrdfLoader
             throw new InvalidOperationException("Imported mesh file produced no mesh geometry: " + meshPath);
         }
 
-        MeshCache[cacheKey] = extractedMeshes.Select(mesh => mesh.DuplicateMesh()).ToArray();
+        MeshCache[meshPath] = extractedMeshes.Select(mesh => mesh.DuplicateMesh()).ToArray();
         return extractedMeshes.Select(mesh => mesh.DuplicateMesh()).ToArray();
     }
 
