@@ -51,8 +51,8 @@ namespace NorraZo.Core.Kinematics
             var t00 = DhMatrix(0, theta1);
             var t10Inverse = t00.InvertHomogeneous();
             var t16 = t10Inverse * t06;
-            var wristElbowArgument = Clamp((t16.M23 - Kinematics.D4) / Kinematics.D6, -1.0, 1.0);
-            var theta5 = Math.Acos(wristElbowArgument);
+            var theta5Argument = Clamp((t16.M23 - Kinematics.D4) / Kinematics.D6, -1.0, 1.0);
+            var theta5 = Math.Acos(theta5Argument);
             if ((configurationIndex & 0b010) != 0)
                 theta5 = -theta5;
 
@@ -111,8 +111,8 @@ namespace NorraZo.Core.Kinematics
                 var t00 = DhMatrix(0, solutions[baseIndex][0]);
                 var t10Inverse = t00.InvertHomogeneous();
                 var t16 = t10Inverse * t06;
-                var wristElbowArgument = Clamp((t16.M23 - Kinematics.D4) / Kinematics.D6, -1.0, 1.0);
-                var theta5 = Math.Acos(wristElbowArgument);
+                var theta5Argument = Clamp((t16.M23 - Kinematics.D4) / Kinematics.D6, -1.0, 1.0);
+                var theta5 = Math.Acos(theta5Argument);
 
                 solutions[baseIndex][4] = theta5;
                 solutions[baseIndex + 1][4] = theta5;
@@ -165,10 +165,9 @@ namespace NorraZo.Core.Kinematics
                 ExtractP31(t14, out var p31X, out var p31Y, out var p31Z);
                 var distance = Math.Max(Math.Sqrt(p31X * p31X + p31Y * p31Y + p31Z * p31Z), Epsilon);
                 var theta3 = solutions[index][2];
-                var theta3ArgumentRaw = Kinematics.A3 * Math.Sin(theta3) / distance;
-                var theta3Argument = Clamp(theta3ArgumentRaw, -1.0, 1.0);
+                var theta2Argument = Clamp(Kinematics.A3 * Math.Sin(theta3) / distance, -1.0, 1.0);
 
-                solutions[index][1] = -Math.Atan2(p31Y, -p31X) + Math.Asin(theta3Argument);
+                solutions[index][1] = -Math.Atan2(p31Y, -p31X) + Math.Asin(theta2Argument);
 
                 var t01Inverse = DhMatrix(1, solutions[index][1]).InvertHomogeneous();
                 var t12Inverse = DhMatrix(2, theta3).InvertHomogeneous();
@@ -233,7 +232,7 @@ namespace NorraZo.Core.Kinematics
             if (bestIndex >= 0)
                 return UrIkResult.CreateOwned(normalizedSolutions[bestIndex], normalizedSolutions, bestDistance, weights, bestIndex, UrIkFailureReason.None, null);
 
-            var fallback = fallbackIndex < 0 ? null : (JointPositionLimitViolation?)violations[fallbackIndex];
+            var fallback = fallbackIndex < 0 ? null : violations[fallbackIndex];
             return UrIkResult.CreateOwned(null, normalizedSolutions, fallbackDistance, weights, null, UrIkFailureReason.JointPositionLimitExceeded, fallback);
         }
 
