@@ -48,19 +48,19 @@ namespace NorraZo.Core.Kinematics
                 ? Math.PI / 2.0 + theta1Base + shoulderOffset
                 : Math.PI / 2.0 + theta1Base - shoulderOffset;
 
-            var t00 = DhMatrix(0, theta1);
-            var t10Inverse = t00.InvertHomogeneous();
-            var t16 = t10Inverse * t06;
+            var t01 = DhMatrix(0, theta1);
+            var t01Inverse = t01.InvertHomogeneous();
+            var t16 = t01Inverse * t06;
             var theta5Argument = Clamp((t16.M23 - Kinematics.D4) / Kinematics.D6, -1.0, 1.0);
             var theta5 = Math.Acos(theta5Argument);
             if ((configurationIndex & 0b010) != 0)
                 theta5 = -theta5;
 
-            var t10 = t06.InvertHomogeneous() * t00;
+            var t61 = t06.InvertHomogeneous() * t01;
             var theta6SinDivisor = Math.Sin(theta5);
             var theta6 = Math.Abs(theta6SinDivisor) < 1e-12
                 ? 0.0
-                : Math.Atan2(-t10.M12 / theta6SinDivisor, t10.M02 / theta6SinDivisor);
+                : Math.Atan2(-t61.M12 / theta6SinDivisor, t61.M02 / theta6SinDivisor);
 
             var t14 = ComputeT14(t06, theta1, theta5, theta6);
             ExtractP31(t14, out var p31X, out var p31Y, out var p31Z);
@@ -75,9 +75,9 @@ namespace NorraZo.Core.Kinematics
             var secondArgument = Clamp(Kinematics.A3 * Math.Sin(theta3) / distance, -1.0, 1.0);
             var theta2 = -Math.Atan2(p31Y, -p31X) + Math.Asin(secondArgument);
 
-            var t01Inverse = DhMatrix(1, theta2).InvertHomogeneous();
-            var t12Inverse = DhMatrix(2, theta3).InvertHomogeneous();
-            var t34 = t12Inverse * t01Inverse * t14;
+            var t12Inverse = DhMatrix(1, theta2).InvertHomogeneous();
+            var t23Inverse = DhMatrix(2, theta3).InvertHomogeneous();
+            var t34 = t23Inverse * t12Inverse * t14;
             var theta4 = Math.Atan2(t34.M10, t34.M00);
 
             return new[] { theta1, theta2, theta3, theta4, theta5, theta6 };
@@ -108,9 +108,9 @@ namespace NorraZo.Core.Kinematics
 
             for (var baseIndex = 0; baseIndex <= 4; baseIndex += 4)
             {
-                var t00 = DhMatrix(0, solutions[baseIndex][0]);
-                var t10Inverse = t00.InvertHomogeneous();
-                var t16 = t10Inverse * t06;
+                var t01 = DhMatrix(0, solutions[baseIndex][0]);
+                var t01Inverse = t01.InvertHomogeneous();
+                var t16 = t01Inverse * t06;
                 var theta5Argument = Clamp((t16.M23 - Kinematics.D4) / Kinematics.D6, -1.0, 1.0);
                 var theta5 = Math.Acos(theta5Argument);
 
@@ -127,12 +127,12 @@ namespace NorraZo.Core.Kinematics
                 {
                     var index = baseIndex + branchOffset;
 
-                    var t00 = DhMatrix(0, solutions[index][0]);
-                    var t10 = t06Inverse * t00;
+                    var t01 = DhMatrix(0, solutions[index][0]);
+                    var t61 = t06Inverse * t01;
                     var sinTheta5 = Math.Sin(solutions[index][4]);
                     var theta6 = Math.Abs(sinTheta5) < 1e-12
                         ? 0.0
-                        : Math.Atan2(-t10.M12 / sinTheta5, t10.M02 / sinTheta5);
+                        : Math.Atan2(-t61.M12 / sinTheta5, t61.M02 / sinTheta5);
 
                     solutions[index][5] = theta6;
                     solutions[index + 1][5] = theta6;
@@ -169,9 +169,9 @@ namespace NorraZo.Core.Kinematics
 
                 solutions[index][1] = -Math.Atan2(p31Y, -p31X) + Math.Asin(theta2Argument);
 
-                var t01Inverse = DhMatrix(1, solutions[index][1]).InvertHomogeneous();
-                var t12Inverse = DhMatrix(2, theta3).InvertHomogeneous();
-                var t34 = t12Inverse * t01Inverse * t14;
+                var t12Inverse = DhMatrix(1, solutions[index][1]).InvertHomogeneous();
+                var t23Inverse = DhMatrix(2, theta3).InvertHomogeneous();
+                var t34 = t23Inverse * t12Inverse * t14;
 
                 solutions[index][3] = Math.Atan2(t34.M10, t34.M00);
             }
