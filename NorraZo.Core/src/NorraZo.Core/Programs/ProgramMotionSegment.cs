@@ -26,7 +26,7 @@ namespace NorraZo.Core.Programs
             double weight,
             int? startSolutionIndex,
             int? endSolutionIndex,
-            SampledJointPath linearJointSequence,
+            SampledJointPath jointPath,
             double normalizedStart,
             double normalizedEnd)
         {
@@ -75,7 +75,7 @@ namespace NorraZo.Core.Programs
             Weight = weight;
             StartSolutionIndex = startSolutionIndex;
             EndSolutionIndex = endSolutionIndex;
-            JointPath = linearJointSequence;
+            JointPath = jointPath;
             NormalizedStart = normalizedStart;
             NormalizedEnd = normalizedEnd;
         }
