@@ -23,12 +23,12 @@ namespace NorraZo.Core.Kinematics
 
             double shoulder = joints[1];
             double elbow = joints[2];
-            double wrist = joints[3];
-            double wristAuxiliary = joints[4];
+            double wrist1 = joints[3];
+            double wrist2 = joints[4];
 
-            return (Math.Sin(elbow) * Math.Sin(wristAuxiliary) * kinematics.A2 * kinematics.A3) *
+            return (Math.Sin(elbow) * Math.Sin(wrist2) * kinematics.A2 * kinematics.A3) *
                 (Math.Cos(shoulder) * kinematics.A2 + Math.Cos(shoulder + elbow) * kinematics.A3 +
-                    Math.Sin(shoulder + elbow + wrist) * kinematics.D5);
+                    Math.Sin(shoulder + elbow + wrist1) * kinematics.D5);
         }
 
         public static double CalculateDhLess(double[] joints)
