@@ -1,6 +1,7 @@
 using System;
 using NorraZo.Core.Programs;
 using NorraZo.Execution.Export.UrScript;
+using NorraZo.Execution.Remote.SecondaryTcp;
 using NorraZo.Execution.Remote.Sftp;
 
 namespace NorraZo.Execution.Remote
@@ -50,7 +51,7 @@ namespace NorraZo.Execution.Remote
                 RobotProgramTransport.SecondaryTcp,
                 host,
                 null,
-                30002,
+                SecondaryTcpRobotClient.DefaultPort,
                 string.Empty,
                 executionOptions,
                 null,

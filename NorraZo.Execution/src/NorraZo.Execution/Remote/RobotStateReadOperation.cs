@@ -36,7 +36,7 @@ namespace NorraZo.Execution.Remote
                     client = new RtdeRobotStateClient(
                         request.Host,
                         request.FrequencyHz,
-                        30004,
+                        RtdeRobotStateClient.DefaultPort,
                         1000);
                     connectedHost = request.Host;
                     connectedFrequencyHz = request.FrequencyHz;
@@ -86,7 +86,7 @@ namespace NorraZo.Execution.Remote
                 robotIdentity = null;
                 robotModelHost = null;
 
-                using var dashboard = new DashboardRobotClient(request.Host, 29999, 1000);
+                using var dashboard = new DashboardRobotClient(request.Host, DashboardRobotClient.DefaultPort, 1000);
                 robotIdentity = NormalizeRobotIdentity(dashboard.GetRobotIdentification());
                 robotModelHost = request.Host;
             }
@@ -127,8 +127,8 @@ namespace NorraZo.Execution.Remote
         private static string BuildSuccessStatus(RobotStateReadRequest request, RobotStateReadDiagnostics diagnostics)
         {
             string baseStatus = request.Mode == RobotStateReadMode.Snapshot
-                ? $"Read RTDE v{diagnostics.ProtocolVersion} snapshot from {request.Host}:{30004}."
-                : $"Read latest RTDE v{diagnostics.ProtocolVersion} state from {request.Host}:{30004}.";
+                ? $"Read RTDE v{diagnostics.ProtocolVersion} snapshot from {request.Host}:{RtdeRobotStateClient.DefaultPort}."
+                : $"Read latest RTDE v{diagnostics.ProtocolVersion} state from {request.Host}:{RtdeRobotStateClient.DefaultPort}.";
             if (diagnostics.ReconnectedAfterBacklog)
             {
                 return baseStatus + " Reconnected to drop stale buffered packets.";
@@ -146,7 +146,7 @@ namespace NorraZo.Execution.Remote
         {
             string baseMessage = exception is global::System.TimeoutException
                 ? exception.Message
-                : $"Could not read RTDE state from {request.Host}:{30004}. Check the IP address, robot mode, network connection, and whether RTDE is reachable. Error: {exception.Message}";
+                : $"Could not read RTDE state from {request.Host}:{RtdeRobotStateClient.DefaultPort}. Check the IP address, robot mode, network connection, and whether RTDE is reachable. Error: {exception.Message}";
             return string.IsNullOrWhiteSpace(diagnostics) ? baseMessage : baseMessage + " Debug: " + diagnostics;
         }
 

@@ -15,7 +15,7 @@ public sealed class SecondaryTcpProgramTransferAdapter : IRobotProgramTransferAd
     /// <param name="createClient">Creates a client for a normalized robot host.</param>
     public SecondaryTcpProgramTransferAdapter(Func<string, ISecondaryTcpRobotClient>? createClient = null)
     {
-        this.createClient = createClient ?? (static host => new SecondaryTcpRobotClient(host, 30002, 3000));
+        this.createClient = createClient ?? (static host => new SecondaryTcpRobotClient(host, SecondaryTcpRobotClient.DefaultPort, 3000));
     }
 
     /// <inheritdoc />

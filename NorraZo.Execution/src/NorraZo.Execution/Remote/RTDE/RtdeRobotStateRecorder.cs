@@ -148,7 +148,7 @@ namespace NorraZo.Execution.Remote.RTDE
             RtdeRobotStateClient? localClient = null;
             try
             {
-                localClient = new RtdeRobotStateClient(ipAddress, rtdeStreamFrequencyHz, rtdeCommandPort: 30004, timeoutMilliseconds: 1000);
+                localClient = new RtdeRobotStateClient(ipAddress, rtdeStreamFrequencyHz, rtdeCommandPort: RtdeRobotStateClient.DefaultPort, timeoutMilliseconds: 1000);
                 lock (syncRoot)
                 {
                     if (cancellationToken.IsCancellationRequested)
