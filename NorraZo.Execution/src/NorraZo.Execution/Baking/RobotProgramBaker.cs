@@ -401,8 +401,8 @@ public static class RobotProgramBaker
         }
 
         planeNormal = planeNormal.Normalized();
-        var signedAngle = Math.Abs(SignedAngle(inVector, outVector, planeNormal));
-        if (signedAngle <= 1e-6 || Math.Abs(Math.PI - signedAngle) <= 1e-6)
+        var turnAngle = Math.Abs(SignedAngle(inVector, outVector, planeNormal));
+        if (turnAngle <= 1e-6 || Math.Abs(Math.PI - turnAngle) <= 1e-6)
         {
             return false;
         }
@@ -576,7 +576,7 @@ public static class RobotProgramBaker
         var incomingEndFraction = (incomingLength - blendDistance) / incomingLength;
         var outgoingStartFraction = blendDistance / outgoingLength;
         var waypointPose = incoming.EndPose;
-        var incomingWaypointJoints = (double[])incoming.EndJoints.Clone();
+        var waypointJoints = (double[])incoming.EndJoints.Clone();
         var incomingEntry = TryFindSegmentTrimAtCartesianDistance(
                 incomingStep,
                 incoming,
@@ -613,7 +613,6 @@ public static class RobotProgramBaker
         var exitPose = outgoingExit.ToolPose;
         var entryJoints = incomingEntry.Joints;
         var exitJoints = outgoingExit.Joints;
-        var waypointJoints = incomingWaypointJoints;
         var entryVector = SubtractJoints(waypointJoints, entryJoints);
         var exitVector = SubtractJoints(exitJoints, waypointJoints);
 
@@ -803,7 +802,7 @@ public static class RobotProgramBaker
         using var trimScope = profiler?.Measure("baking/apply blends/joint/trim search");
         sample = default;
         SegmentSample endpoint;
-        using (var endpointScope = profiler?.Measure("baking/apply blends/joint/trim search/evaluate endpoint"))
+        using (profiler?.Measure("baking/apply blends/joint/trim search/evaluate endpoint"))
         {
             endpoint = EvaluateSegmentAtFraction(
                 step,
@@ -825,7 +824,7 @@ public static class RobotProgramBaker
             var fraction = sampleIndex / (double)segmentCount;
             var searchFraction = searchFromEnd ? 1.0 - fraction : fraction;
             SegmentSample current;
-            using (var sampleEvalScope = profiler?.Measure("baking/apply blends/joint/trim search/evaluate sample"))
+            using (profiler?.Measure("baking/apply blends/joint/trim search/evaluate sample"))
             {
                 current = EvaluateSegmentAtFraction(
                     step,
@@ -861,7 +860,7 @@ public static class RobotProgramBaker
             {
                 var midpoint = (low.Parameter + high.Parameter) * 0.5;
                 SegmentSample bisection;
-                using (var bisectionScope = profiler?.Measure("baking/apply blends/joint/trim search/evaluate midpoint"))
+                using (profiler?.Measure("baking/apply blends/joint/trim search/evaluate midpoint"))
                 {
                     bisection = EvaluateSegmentAtFraction(
                         step,
