@@ -204,9 +204,9 @@ namespace NorraZo.Execution.Export.UrScript
         {
             yield return null;
 
-            foreach (var step in program.Steps.Select(step => step.Command))
+            foreach (var command in program.Steps.Select(step => step.Command))
             {
-                if (step is MotionCommand motionCommand)
+                if (command is MotionCommand motionCommand)
                 {
                     yield return motionCommand.Tool;
                 }
