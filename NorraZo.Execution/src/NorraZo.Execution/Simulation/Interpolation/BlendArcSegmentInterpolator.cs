@@ -23,9 +23,9 @@ namespace NorraZo.Execution.Simulation.Interpolation
                 return JointSegmentInterpolator.InterpolateByJointLerp(segment, normalizedPosition, localParameter, context);
 
             Pose poseAtProgress = Pose.Interpolate(segment.StartPose, segment.EndPose, localParameter);
-            var blendedArc = new Pose(baseArc.PointAt(localParameter), poseAtProgress.Orientation);
+            var arcPose = new Pose(baseArc.PointAt(localParameter), poseAtProgress.Orientation);
             double[] seedJoints = JointSegmentInterpolator.InterpolateJoints(segment.StartJoints, segment.EndJoints, localParameter);
-            double[] solvedJoints = SolveArcJoints(blendedArc, seedJoints, segment, context, localParameter) ?? seedJoints;
+            double[] solvedJoints = SolveArcJoints(arcPose, seedJoints, segment, context, localParameter) ?? seedJoints;
             return context.CreateSample(segment, normalizedPosition, localParameter, solvedJoints);
         }
 
