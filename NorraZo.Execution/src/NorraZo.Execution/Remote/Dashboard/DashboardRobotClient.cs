@@ -234,7 +234,7 @@ namespace NorraZo.Execution.Remote.Dashboard
 
         private static DashboardRobotSeries GetRobotSeries(string polyscopeVersion)
         {
-            var majorVersion = TryGetMajorVersion(polyscopeVersion);
+            var majorVersion = ParseMajorVersion(polyscopeVersion);
             if (majorVersion >= 5)
                 return DashboardRobotSeries.ESeries;
 
@@ -244,7 +244,7 @@ namespace NorraZo.Execution.Remote.Dashboard
             throw new InvalidDataException($"Unable to determine robot series from Dashboard Server PolyScope version response '{polyscopeVersion}'.");
         }
 
-        private static int TryGetMajorVersion(string polyscopeVersion)
+        private static int ParseMajorVersion(string polyscopeVersion)
         {
             for (int index = 0; index < polyscopeVersion.Length; index++)
             {
