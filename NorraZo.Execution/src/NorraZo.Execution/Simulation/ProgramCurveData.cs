@@ -5,7 +5,6 @@ using System.Threading;
 using NorraZo.Core.Geometry;
 using NorraZo.Core.Kinematics;
 using NorraZo.Core.Programs;
-using NorraZo.Core.Tools;
 using NorraZo.Execution.Baking;
 
 namespace NorraZo.Execution.Simulation;
@@ -68,8 +67,7 @@ public sealed class ProgramCurveData
                 else for (int i = 0; i < 6; ++i) speedBound[i] = Math.Abs(segment.EndJoints[i] - segment.StartJoints[i]);
                 var kinematics = resolver.Solver.Kinematics;
                 double bound = 0, speedSum = 0, accelerationSum = 0;
-                ToolKinematicState tool = segment.ActiveTool;
-                Vector3 flangeToTcp = tool?.FlangeToTcp.Position ?? Vector3.Zero;
+                Vector3 flangeToTcp = segment.ActiveTool?.FlangeToTcp.Position ?? Vector3.Zero;
                 double y6 = kinematics.CosAlpha[5] * flangeToTcp.Y - kinematics.SinAlpha[5] * flangeToTcp.Z;
                 double z6 = kinematics.SinAlpha[5] * flangeToTcp.Y + kinematics.CosAlpha[5] * flangeToTcp.Z;
                 double eulerLength = Math.Sqrt(flangeToTcp.X * flangeToTcp.X + y6 * y6);
