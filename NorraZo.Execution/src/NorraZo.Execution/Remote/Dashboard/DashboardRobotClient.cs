@@ -46,11 +46,11 @@ namespace NorraZo.Execution.Remote.Dashboard
 
             var robotModel = SendCommand("get robot model");
             if (string.IsNullOrWhiteSpace(robotModel))
-                throw new InvalidDataException(string.Format("Dashboard Server returned an empty robot model response."));
+                throw new InvalidDataException("Dashboard Server returned an empty robot model response.");
 
             var polyscopeVersion = SendCommand("PolyscopeVersion");
             if (string.IsNullOrWhiteSpace(polyscopeVersion))
-                throw new InvalidDataException(string.Format("Dashboard Server returned an empty PolyScope version response."));
+                throw new InvalidDataException("Dashboard Server returned an empty PolyScope version response.");
 
             return new DashboardRobotIdentification(
                 robotModel.Trim(),
