@@ -3,7 +3,7 @@ using NorraZo.Execution.Remote.RTDE;
 
 namespace NorraZo.Execution.Remote
 {
-    public sealed class RobotStateReadOperation : global::System.IDisposable
+    public sealed class RobotStateReadOperation : IDisposable
     {
         private RtdeRobotStateClient? client;
         private string? connectedHost;
@@ -15,7 +15,7 @@ namespace NorraZo.Execution.Remote
         {
             if (request is null)
             {
-                throw new global::System.ArgumentNullException(nameof(request));
+                throw new ArgumentNullException(nameof(request));
             }
 
             if (!HasMatchingClient(request))
@@ -26,7 +26,7 @@ namespace NorraZo.Execution.Remote
                 {
                     EnsureRobotIdentity(request);
                 }
-                catch (global::System.Exception ex)
+                catch (Exception ex)
                 {
                     return CreateFailure(request, RobotStateReadFailureKind.Dashboard, ex);
                 }
@@ -41,7 +41,7 @@ namespace NorraZo.Execution.Remote
                     connectedHost = request.Host;
                     connectedFrequencyHz = request.FrequencyHz;
                 }
-                catch (global::System.Exception ex)
+                catch (Exception ex)
                 {
                     return CreateFailure(request, RobotStateReadFailureKind.Rtde, ex);
                 }
@@ -53,7 +53,7 @@ namespace NorraZo.Execution.Remote
                 RobotStateReadDiagnostics diagnostics = CreateDiagnostics(client);
                 return RobotStateReadResult.Success(state, robotIdentity, BuildSuccessStatus(request, diagnostics), diagnostics);
             }
-            catch (global::System.Exception ex)
+            catch (Exception ex)
             {
                 return CreateFailure(request, RobotStateReadFailureKind.Rtde, ex);
             }
@@ -67,9 +67,9 @@ namespace NorraZo.Execution.Remote
         private bool HasMatchingClient(RobotStateReadRequest request)
         {
             return client is not null &&
-                string.Equals(connectedHost, request.Host, global::System.StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(connectedHost, request.Host, StringComparison.OrdinalIgnoreCase) &&
                 connectedFrequencyHz.HasValue &&
-                global::System.Math.Abs(connectedFrequencyHz.Value - request.FrequencyHz) < 0.000000001d;
+                Math.Abs(connectedFrequencyHz.Value - request.FrequencyHz) < 0.000000001d;
         }
 
         private void EnsureRobotIdentity(RobotStateReadRequest request)
@@ -81,7 +81,7 @@ namespace NorraZo.Execution.Remote
                 return;
             }
 
-            if (!string.Equals(robotModelHost, request.Host, global::System.StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(robotModelHost, request.Host, StringComparison.OrdinalIgnoreCase))
             {
                 robotIdentity = null;
                 robotModelHost = null;
@@ -95,7 +95,7 @@ namespace NorraZo.Execution.Remote
         private RobotStateReadResult CreateFailure(
             RobotStateReadRequest request,
             RobotStateReadFailureKind failureKind,
-            global::System.Exception exception)
+            Exception exception)
         {
             RobotStateReadDiagnostics diagnostics = CreateDiagnostics(client);
             string status = BuildFailureStatus(request, exception, diagnostics.ConnectionDiagnostics);
@@ -141,10 +141,10 @@ namespace NorraZo.Execution.Remote
 
         private static string BuildFailureStatus(
             RobotStateReadRequest request,
-            global::System.Exception exception,
+            Exception exception,
             string diagnostics)
         {
-            string baseMessage = exception is global::System.TimeoutException
+            string baseMessage = exception is TimeoutException
                 ? exception.Message
                 : $"Could not read RTDE state from {request.Host}:{RtdeRobotStateClient.DefaultPort}. Check the IP address, robot mode, network connection, and whether RTDE is reachable. Error: {exception.Message}";
             return string.IsNullOrWhiteSpace(diagnostics) ? baseMessage : baseMessage + " Debug: " + diagnostics;
@@ -154,7 +154,7 @@ namespace NorraZo.Execution.Remote
         {
             string robotModel = identification.RobotModel.Trim().ToLowerInvariant();
             bool isESeries = identification.Series == DashboardRobotSeries.ESeries;
-            if (isESeries && IsClassicModelRequiringESuffix(robotModel) && !robotModel.EndsWith("e", global::System.StringComparison.OrdinalIgnoreCase))
+            if (isESeries && IsClassicModelRequiringESuffix(robotModel) && !robotModel.EndsWith("e", StringComparison.OrdinalIgnoreCase))
             {
                 robotModel += "e";
             }
@@ -164,10 +164,10 @@ namespace NorraZo.Execution.Remote
 
         private static bool IsClassicModelRequiringESuffix(string robotModel)
         {
-            return string.Equals(robotModel, "ur3", global::System.StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(robotModel, "ur5", global::System.StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(robotModel, "ur10", global::System.StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(robotModel, "ur16", global::System.StringComparison.OrdinalIgnoreCase);
+            return string.Equals(robotModel, "ur3", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(robotModel, "ur5", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(robotModel, "ur10", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(robotModel, "ur16", StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -177,12 +177,12 @@ namespace NorraZo.Execution.Remote
         {
             if (string.IsNullOrWhiteSpace(host))
             {
-                throw new global::System.ArgumentException("Robot host is required.", nameof(host));
+                throw new ArgumentException("Robot host is required.", nameof(host));
             }
 
             if (frequencyHz <= 0d || double.IsNaN(frequencyHz) || double.IsInfinity(frequencyHz))
             {
-                throw new global::System.ArgumentOutOfRangeException(nameof(frequencyHz), "RTDE frequency must be greater than zero.");
+                throw new ArgumentOutOfRangeException(nameof(frequencyHz), "RTDE frequency must be greater than zero.");
             }
 
             Host = host.Trim();
@@ -251,8 +251,8 @@ namespace NorraZo.Execution.Remote
     {
         public RobotStateReadIdentity(string model, string polyscopeVersion, bool isESeries)
         {
-            Model = model ?? throw new global::System.ArgumentNullException(nameof(model));
-            PolyscopeVersion = polyscopeVersion ?? throw new global::System.ArgumentNullException(nameof(polyscopeVersion));
+            Model = model ?? throw new ArgumentNullException(nameof(model));
+            PolyscopeVersion = polyscopeVersion ?? throw new ArgumentNullException(nameof(polyscopeVersion));
             IsESeries = isESeries;
         }
 
@@ -284,14 +284,14 @@ namespace NorraZo.Execution.Remote
 
     public sealed class RobotStateReadFailure
     {
-        public RobotStateReadFailure(RobotStateReadFailureKind kind, global::System.Exception exception)
+        public RobotStateReadFailure(RobotStateReadFailureKind kind, Exception exception)
         {
             Kind = kind;
-            Exception = exception ?? throw new global::System.ArgumentNullException(nameof(exception));
+            Exception = exception ?? throw new ArgumentNullException(nameof(exception));
         }
 
         public RobotStateReadFailureKind Kind { get; }
 
-        public global::System.Exception Exception { get; }
+        public Exception Exception { get; }
     }
 }

@@ -33,14 +33,14 @@ namespace NorraZo.Execution.Remote
         public double MaximumRecordTimeSeconds { get; }
     }
 
-    public sealed class RobotStateRecordingSession : global::System.IDisposable
+    public sealed class RobotStateRecordingSession : IDisposable
     {
         public const double DefaultFrequencyHz = 10d;
         public const double MaximumFrequencyHz = 500d;
         public const int MemoryWarningSampleCount = 100000;
 
-        private readonly global::System.Func<string, double, IRobotStateRecorder> recorderFactory;
-        private readonly global::System.Func<global::System.DateTime> utcNow;
+        private readonly Func<string, double, IRobotStateRecorder> recorderFactory;
+        private readonly Func<DateTime> utcNow;
         private IRobotStateRecorder? recorder;
         private string? recorderHost;
         private double? recorderFrequencyHz;
@@ -48,27 +48,27 @@ namespace NorraZo.Execution.Remote
         private bool wasRecord;
         private bool memoryWarningIssued;
         private bool maximumRecordTimeReached;
-        private global::System.DateTime? recordingStartedAtUtc;
+        private DateTime? recordingStartedAtUtc;
         private RobotStateRecordingPositionMode lastOutputMode;
-        private RecordedRobotStateSample[] priorSamples = global::System.Array.Empty<RecordedRobotStateSample>();
+        private RecordedRobotStateSample[] priorSamples = Array.Empty<RecordedRobotStateSample>();
         private bool disposed;
-        private RecordedRobotStateSample[] lastSnapshot = global::System.Array.Empty<RecordedRobotStateSample>();
+        private RecordedRobotStateSample[] lastSnapshot = Array.Empty<RecordedRobotStateSample>();
         private string lastStatus = "Recording is false.";
         private string lastDebug = string.Empty;
 
         public RobotStateRecordingSession()
             : this(
                 (host, frequencyHz) => new RtdeRobotStateRecorder(host, frequencyHz),
-                () => global::System.DateTime.UtcNow)
+                () => DateTime.UtcNow)
         {
         }
 
         public RobotStateRecordingSession(
-            global::System.Func<string, double, IRobotStateRecorder> recorderFactory,
-            global::System.Func<global::System.DateTime> utcNow)
+            Func<string, double, IRobotStateRecorder> recorderFactory,
+            Func<DateTime> utcNow)
         {
-            this.recorderFactory = recorderFactory ?? throw new global::System.ArgumentNullException(nameof(recorderFactory));
-            this.utcNow = utcNow ?? throw new global::System.ArgumentNullException(nameof(utcNow));
+            this.recorderFactory = recorderFactory ?? throw new ArgumentNullException(nameof(recorderFactory));
+            this.utcNow = utcNow ?? throw new ArgumentNullException(nameof(utcNow));
         }
 
         public RobotStateRecordingUpdate Update(RobotStateRecordingRequest request)
@@ -77,16 +77,16 @@ namespace NorraZo.Execution.Remote
 
             if (request is null)
             {
-                throw new global::System.ArgumentNullException(nameof(request));
+                throw new ArgumentNullException(nameof(request));
             }
 
-            var warnings = new global::System.Collections.Generic.List<string>();
-            if (!global::System.Enum.IsDefined(typeof(RobotStateRecordingPositionMode), request.PositionMode))
+            var warnings = new List<string>();
+            if (!Enum.IsDefined(typeof(RobotStateRecordingPositionMode), request.PositionMode))
             {
                 return StopForError(lastOutputMode, "Position Mode must be 0 for TCP or 1 for Joint.");
             }
 
-            if (!global::System.Enum.IsDefined(typeof(RobotStateRecordingWriteMode), request.WriteMode))
+            if (!Enum.IsDefined(typeof(RobotStateRecordingWriteMode), request.WriteMode))
             {
                 return StopForError(request.PositionMode, "Write Mode must be 0 for Overwrite or 1 for Append.");
             }
@@ -147,7 +147,7 @@ namespace NorraZo.Execution.Remote
 
                 string? error = null;
                 string displayMode = recorder.IsRecording ? $"Recording {FormatModeForMessage(request.PositionMode)}" : "RTDE stopped";
-                if (!recorder.IsRecording && lastStatus.StartsWith("RTDE error:", global::System.StringComparison.Ordinal))
+                if (!recorder.IsRecording && lastStatus.StartsWith("RTDE error:", StringComparison.Ordinal))
                 {
                     displayMode = "RTDE error";
                     error = lastStatus;
@@ -205,7 +205,7 @@ namespace NorraZo.Execution.Remote
             wasRecord = false;
             lastStatus = error;
             lastDebug = string.Empty;
-            return CreateUpdate(mode, false, false, DefaultFrequencyHz, "RTDE error", error, global::System.Array.Empty<string>());
+            return CreateUpdate(mode, false, false, DefaultFrequencyHz, "RTDE error", error, Array.Empty<string>());
         }
 
         private RobotStateRecordingUpdate CreateUpdate(
@@ -215,7 +215,7 @@ namespace NorraZo.Execution.Remote
             double frequencyHz,
             string displayMessage,
             string? error,
-            global::System.Collections.Generic.List<string> warnings)
+            List<string> warnings)
         {
             return new RobotStateRecordingUpdate(
                 mode,
@@ -261,7 +261,7 @@ namespace NorraZo.Execution.Remote
             FinalizeActiveRecording();
             if (writeMode == RobotStateRecordingWriteMode.Overwrite)
             {
-                priorSamples = global::System.Array.Empty<RecordedRobotStateSample>();
+                priorSamples = Array.Empty<RecordedRobotStateSample>();
             }
 
             recorder = recorderFactory(host, frequencyHz);
@@ -335,8 +335,8 @@ namespace NorraZo.Execution.Remote
         }
 
         private static RecordedRobotStateSample[] CombineSamples(
-            global::System.Collections.Generic.IReadOnlyList<RecordedRobotStateSample> prior,
-            global::System.Collections.Generic.IReadOnlyList<RecordedRobotStateSample> current)
+            IReadOnlyList<RecordedRobotStateSample> prior,
+            IReadOnlyList<RecordedRobotStateSample> current)
         {
             var combined = new RecordedRobotStateSample[prior.Count + current.Count];
             for (int i = 0; i < prior.Count; i++)
@@ -354,9 +354,9 @@ namespace NorraZo.Execution.Remote
 
         private bool HasRecorderSettingsChanged(string host, double frequencyHz, RobotStateRecordingPositionMode mode)
         {
-            return !string.Equals(recorderHost, host, global::System.StringComparison.OrdinalIgnoreCase) ||
+            return !string.Equals(recorderHost, host, StringComparison.OrdinalIgnoreCase) ||
                 !recorderFrequencyHz.HasValue ||
-                global::System.Math.Abs(recorderFrequencyHz.Value - frequencyHz) > 0.000000001 ||
+                Math.Abs(recorderFrequencyHz.Value - frequencyHz) > 0.000000001 ||
                 recorderMode != mode;
         }
 
@@ -370,7 +370,7 @@ namespace NorraZo.Execution.Remote
                 return false;
             }
 
-            frequencyHz = global::System.Math.Min(requestedFrequencyHz, MaximumFrequencyHz);
+            frequencyHz = Math.Min(requestedFrequencyHz, MaximumFrequencyHz);
             return true;
         }
 
@@ -398,7 +398,7 @@ namespace NorraZo.Execution.Remote
         private static string BuildRecordingStatus(RobotStateRecordingPositionMode mode, IRobotStateRecorder recorder)
         {
             string status = $"Recording {FormatModeForStatus(mode)} at {recorder.FrequencyHz:0.##} Hz.";
-            return global::System.Math.Abs(recorder.RtdeStreamFrequencyHz - recorder.FrequencyHz) < 0.000000001
+            return Math.Abs(recorder.RtdeStreamFrequencyHz - recorder.FrequencyHz) < 0.000000001
                 ? status
                 : status + $" RTDE stream {recorder.RtdeStreamFrequencyHz:0.##} Hz.";
         }
@@ -434,7 +434,7 @@ namespace NorraZo.Execution.Remote
         {
             if (disposed)
             {
-                throw new global::System.ObjectDisposedException(nameof(RobotStateRecordingSession));
+                throw new ObjectDisposedException(nameof(RobotStateRecordingSession));
             }
         }
     }
@@ -459,10 +459,10 @@ namespace NorraZo.Execution.Remote
             ScheduleFrequencyHz = scheduleFrequencyHz;
             Status = status;
             Debug = debug;
-            Samples = samples ?? throw new global::System.ArgumentNullException(nameof(samples));
+            Samples = samples ?? throw new ArgumentNullException(nameof(samples));
             DisplayMessage = displayMessage;
             Error = error;
-            Warnings = warnings ?? throw new global::System.ArgumentNullException(nameof(warnings));
+            Warnings = warnings ?? throw new ArgumentNullException(nameof(warnings));
         }
 
         public RobotStateRecordingPositionMode PositionMode { get; }
