@@ -160,8 +160,6 @@ public abstract class GH_Component : GH_ActiveObject, IGH_Component
 
         public IGH_Param this[int index] => owner.Params.Input[index];
 
-        public IGH_Param GetParameter(int index) => this[index];
-
         public int AddParameter(IGH_Param parameter, string name, string nickname, string description, GH_ParamAccess access)
         {
             parameter.Name = name;

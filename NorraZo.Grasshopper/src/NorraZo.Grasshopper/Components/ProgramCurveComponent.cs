@@ -45,7 +45,7 @@ public sealed class ProgramCurveComponent : GH_Component
             "Tolerance", "T",
             "Positive curve approximation tolerance in document units. Omit to use 1 mm, converted to document units.",
             GH_ParamAccess.item);
-        pManager.GetParameter(3)!.Optional = true;
+        pManager[3].Optional = true;
     }
 
     protected override void RegisterOutputParams(GH_OutputParamManager pManager)
