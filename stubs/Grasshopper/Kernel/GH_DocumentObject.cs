@@ -99,9 +99,9 @@ public abstract class GH_DocumentObject : GH_InstanceDescription, IGH_DocumentOb
 
     public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text) => Menu_AppendItem(menu, text, null, true, false);
 
-    public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text, EventHandler? click, bool enabled, bool checkState)
+    public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text, EventHandler? click, bool enabled, bool @checked)
     {
-        var item = new ToolStripMenuItem(text) { Enabled = enabled, Checked = checkState };
+        var item = new ToolStripMenuItem(text) { Enabled = enabled, Checked = @checked };
         if (click != null)
         {
             item.Click += click;

@@ -267,7 +267,7 @@ namespace NorraZo.Grasshopper.Components
                 "Show Joint Angles",
                 ToggleJointAngleDisplay,
                 enabled: true,
-                checkState: showJointAngles);
+                @checked: showJointAngles);
         }
 
         public override void AddedToDocument(GH_Document document)
