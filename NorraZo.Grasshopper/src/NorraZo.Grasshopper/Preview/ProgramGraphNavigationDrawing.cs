@@ -248,8 +248,8 @@ internal sealed class ProgramGraphView
             minimum,
             maximum,
             marker,
-            marker is { } markerIndex2
-                ? points[markerIndex2].Position
+            marker is { } markerPointIndex
+                ? points[markerPointIndex].Position
                 : null,
             ticks.AsReadOnly());
     }
