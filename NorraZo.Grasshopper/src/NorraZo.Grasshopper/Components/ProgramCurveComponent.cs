@@ -109,22 +109,22 @@ public sealed class ProgramCurveComponent : GH_Component
             {
                 if (piece.Arc is { } localArc)
                 {
-                    var worldArc = RhinoGeometryConversions.PlaneFromPose(
+                    var arcPlane = RhinoGeometryConversions.PlaneFromPose(
                         program.Robot.BaseFrame * localArc.Frame, context.MetersToDocumentScale);
                     if (localArc.SweepAngleRadians < 0)
                     {
-                        worldArc = new Plane(worldArc.Origin, worldArc.XAxis, -worldArc.YAxis);
+                        arcPlane = new Plane(arcPlane.Origin, arcPlane.XAxis, -arcPlane.YAxis);
                     }
 
-                    var domain = new Arc(
-                        worldArc, context.MetersLengthToDocument(localArc.Radius),
+                    var arc = new Arc(
+                        arcPlane, context.MetersLengthToDocument(localArc.Radius),
                         Math.Abs(localArc.SweepAngleRadians));
-                    if (!domain.IsValid)
+                    if (!arc.IsValid)
                     {
                         throw new InvalidOperationException($"Segment {piece.SegmentIndex}: invalid arc geometry.");
                     }
 
-                    curves.Add(new ArcCurve(domain));
+                    curves.Add(new ArcCurve(arc));
                     continue;
                 }
 
@@ -212,7 +212,7 @@ public sealed class ProgramCurveComponent : GH_Component
     public override void DrawViewportWires(IGH_PreviewArgs args)
     {
         base.DrawViewportWires(args);
-        var attributes = Attributes.Selected ? 1 : 0;
+        var selectedSizeBonus = Attributes.Selected ? 1 : 0;
         var pen = new Rhino.Display.DisplayPen();
         for (var pass = 0; pass < 2; pass++)
         {
@@ -224,7 +224,7 @@ public sealed class ProgramCurveComponent : GH_Component
                 }
 
                 pen.Color = item.Color;
-                pen.Thickness = ScalePreviewSize(item.Width) + attributes;
+                pen.Thickness = ScalePreviewSize(item.Width) + selectedSizeBonus;
                 args.Display.DrawCurve(item.Curve, pen);
             }
         }
@@ -234,7 +234,7 @@ public sealed class ProgramCurveComponent : GH_Component
             {
                 if (item.Faded == (pass == 0))
                 {
-                    args.Display.DrawPoint(item.Point, Rhino.Display.PointStyle.Circle, ScalePreviewSize(item.Faded ? 1 : 2) + attributes, item.Color);
+                    args.Display.DrawPoint(item.Point, Rhino.Display.PointStyle.Circle, ScalePreviewSize(item.Faded ? 1 : 2) + selectedSizeBonus, item.Color);
                 }
             }
         }
@@ -246,7 +246,7 @@ public sealed class ProgramCurveComponent : GH_Component
             foreach (var item in _previewMarkers)
             {
                 args.Display.DrawPoint(item.Point, Rhino.Display.PointStyle.Circle,
-                    ScalePreviewSize(2) + attributes, CurrentPointColour);
+                    ScalePreviewSize(2) + selectedSizeBonus, CurrentPointColour);
             }
         }
         finally
@@ -260,10 +260,10 @@ public sealed class ProgramCurveComponent : GH_Component
     {
         base.AppendAdditionalComponentMenuItems(menu);
         Menu_AppendSeparator(menu);
-        var size = Menu_AppendItem(menu, "Preview Size");
+        var sizeItem = Menu_AppendItem(menu, "Preview Size");
         foreach (PreviewSize candidate in Enum.GetValues(typeof(PreviewSize)))
         {
-            Menu_AppendItem(size.DropDown, candidate.ToString(),
+            Menu_AppendItem(sizeItem.DropDown, candidate.ToString(),
                 (_, _) => SetPreviewSize(candidate), enabled: true, candidate == _previewSize);
         }
     }
