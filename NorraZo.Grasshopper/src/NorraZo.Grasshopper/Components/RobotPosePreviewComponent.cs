@@ -229,14 +229,14 @@ namespace NorraZo.Grasshopper.Components
                 var textHeightDocument = previewUnitContext.MetersLengthToDocument(JointLabelHeightMeters);
                 foreach (var label in previewJointAngleLabels)
                 {
-                    var display = new Plane(
+                    var textPlane = new Plane(
                         label.Position,
                         args.Viewport.CameraX,
                         args.Viewport.CameraY);
                     args.Display.Draw3dText(
                         label.Text,
                         label.Color,
-                        display,
+                        textPlane,
                         textHeightDocument,
                         "Arial",
                         false,
