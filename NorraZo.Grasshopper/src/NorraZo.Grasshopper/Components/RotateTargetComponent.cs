@@ -82,13 +82,13 @@ public sealed class RotateTargetComponent : GH_Component
             return;
         }
 
-        double angle =
+        double halfAngle =
             (IsRotationInputInDegrees ? RhinoMath.ToRadians(rotationAngle) : rotationAngle) / 2.0;
         var localRotation = new Quaternion(
             0.0,
             0.0,
-            Math.Sin(angle),
-            Math.Cos(angle));
+            Math.Sin(halfAngle),
+            Math.Cos(halfAngle));
 
         Pose oldTarget = cartesianMotion.Target;
         Pose rotatedTarget = new Pose(
