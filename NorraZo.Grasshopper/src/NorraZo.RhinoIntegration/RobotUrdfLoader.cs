@@ -35,7 +35,7 @@ internal static class RobotUrdfLoader
         var orderedJointPlanes = BuildJointPlanes(parsedJoints, linkTransforms);
         var dhParameters = TryLoadDhParameters(modelEntry);
 
-        var linkMeshes = new List<RobotLinkMesh>();
+        var collisionLinkMeshes = new List<RobotLinkMesh>();
         var visualLinkMeshes = new List<RobotLinkMesh>();
         var warnings = new List<string>();
         foreach (var parsedLink in parsedLinks.Values)
@@ -63,15 +63,15 @@ internal static class RobotUrdfLoader
                 null,
                 "collision",
                 targetUnitSystem);
-            linkMeshes.AddRange(collisionMeshes);
+            collisionLinkMeshes.AddRange(collisionMeshes);
         }
 
-        if (linkMeshes.Count == 0 && visualLinkMeshes.Count == 0)
+        if (collisionLinkMeshes.Count == 0 && visualLinkMeshes.Count == 0)
         {
             throw new InvalidOperationException($"Robot model '{model}' did not produce any meshes from URDF '{modelEntry.UrdfPath}'.");
         }
 
-        var orderedJointMeshes = BuildJointMeshes(parsedJoints, linkMeshes);
+        var collisionJointMeshes = BuildJointMeshes(parsedJoints, collisionLinkMeshes);
         var visualJointMeshes = BuildJointMeshes(parsedJoints, visualLinkMeshes);
         var robotName = (string?)robotElement.Attribute("name");
         var resolvedRobotName = string.IsNullOrWhiteSpace(robotName) ? modelEntry.Model : robotName;
@@ -87,9 +87,9 @@ internal static class RobotUrdfLoader
             modelEntry.Model,
             resolvedRobotName,
             modelEntry.UrdfPath,
-            linkMeshes,
+            collisionLinkMeshes,
             visualLinkMeshes,
-            orderedJointMeshes,
+            collisionJointMeshes,
             visualJointMeshes,
             orderedJointPlanes,
             kinematicDefinition,
@@ -353,19 +353,19 @@ internal static class RobotUrdfLoader
             return null;
         }
 
-        var firstName = linkTransforms.First();
+        var firstLink = linkTransforms.First();
         var origin = Point3d.Origin;
-        origin.Transform(firstName.Value);
+        origin.Transform(firstLink.Value);
 
         var xAxis = Vector3d.XAxis;
-        xAxis.Transform(firstName.Value);
+        xAxis.Transform(firstLink.Value);
         if (!xAxis.Unitize())
         {
             xAxis = Vector3d.XAxis;
         }
 
         var yAxis = Vector3d.YAxis;
-        yAxis.Transform(firstName.Value);
+        yAxis.Transform(firstLink.Value);
         if (!yAxis.Unitize())
         {
             yAxis = Vector3d.YAxis;
