@@ -9,7 +9,7 @@ namespace NorraZo.Grasshopper.Components;
 
 public sealed class LoadRobotComponent : GH_Component
 {
-    private string? cachedRobotModel;
+    private string? cachedRobotKey;
     private RobotDefinition? cachedRobot;
     private IReadOnlyList<Mesh>? cachedCollisionMeshes;
     private IReadOnlyList<Mesh>? cachedVisualMeshes;
@@ -107,13 +107,13 @@ public sealed class LoadRobotComponent : GH_Component
     {
         var normalizedModel = robotModel.Trim();
         if (cachedRobot is not null &&
-            string.Equals(cachedRobotModel, $"{normalizedModel}|{unitContext.DisplayUnitSystem}", StringComparison.OrdinalIgnoreCase))
+            string.Equals(cachedRobotKey, $"{normalizedModel}|{unitContext.DisplayUnitSystem}", StringComparison.OrdinalIgnoreCase))
         {
             return cachedRobot;
         }
 
         cachedRobot = RobotUrdfLoader.Load(normalizedModel, unitContext);
-        cachedRobotModel = $"{normalizedModel}|{unitContext.DisplayUnitSystem}";
+        cachedRobotKey = $"{normalizedModel}|{unitContext.DisplayUnitSystem}";
         cachedCollisionMeshes = null;
         cachedVisualMeshes = null;
         cachedJointPlanes = null;
