@@ -5,6 +5,7 @@ using NorraZo.Core.Programs;
 using NorraZo.Execution.Export.UrScript;
 using NorraZo.Execution.Remote;
 using NorraZo.Execution.Remote.Dashboard;
+using NorraZo.Execution.Remote.Sftp;
 using NorraZo.Grasshopper.Parameters;
 
 namespace NorraZo.Grasshopper.Components;
@@ -112,7 +113,7 @@ public sealed class FileUploadComponent : RobotProgramUploadComponent, IGH_Varia
         string remoteFolder = string.Empty;
         bool upload = false;
         bool loadProgram = false;
-        int port = 22;
+        int port = SftpRobotFileClient.DefaultPort;
 
         if (!TryReadInput<bool>(da, "Upload", "U", ref upload))
         {
@@ -249,7 +250,7 @@ public sealed class FileUploadComponent : RobotProgramUploadComponent, IGH_Varia
     {
         try
         {
-            using DashboardRobotClient dashboardClient = new(ipAddress, 29999, 1000);
+            using DashboardRobotClient dashboardClient = new(ipAddress, DashboardRobotClient.DefaultPort, 1000);
             string message = $"New Robot program uploaded: {GetProgramRelativePath(urpPath)}";
             if (loadResult.Status != RobotProgramDeliveryStageStatus.Succeeded)
             {
@@ -317,7 +318,7 @@ public sealed class FileUploadComponent : RobotProgramUploadComponent, IGH_Varia
             Access = GH_ParamAccess.item,
             Optional = true
         };
-        parameter.SetPersistentData(22);
+        parameter.SetPersistentData(SftpRobotFileClient.DefaultPort);
         return parameter;
     }
 
