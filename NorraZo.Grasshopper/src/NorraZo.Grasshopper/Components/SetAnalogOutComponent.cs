@@ -68,7 +68,7 @@ namespace NorraZo.Grasshopper.Components
                 return;
             }
 
-            if (index is < 0 or > 1)
+            if (index is < SetAnalogOutCommand.MinimumOutputIndex or > SetAnalogOutCommand.MaximumOutputIndex)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Output Index must be 0 (AO0) or 1 (AO1).");
                 return;
