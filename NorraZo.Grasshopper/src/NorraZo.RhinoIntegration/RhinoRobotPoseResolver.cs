@@ -143,7 +143,7 @@ public sealed class RhinoRobotPoseResolver
             throw new ArgumentNullException(nameof(joints));
         }
 
-        if (joints.Length != 6)
+        if (joints.Length != RobotKinematicPoseResolver.SampledJointCount)
         {
             throw new ArgumentException("Joint values must contain exactly 6 values.", nameof(joints));
         }

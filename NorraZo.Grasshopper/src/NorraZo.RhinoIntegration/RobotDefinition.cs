@@ -137,7 +137,7 @@ namespace NorraZo.RhinoIntegration
         {
             RobotJointPlane[] metadata = metadataPlanes.ToArray();
             IReadOnlyList<NorraZo.Core.Kinematics.Matrix4x4D> transforms =
-                new RobotKinematicPoseResolver(kinematics).ResolveForwardTransforms(new double[6]);
+                new RobotKinematicPoseResolver(kinematics).ResolveForwardTransforms(new double[RobotKinematicPoseResolver.SampledJointCount]);
             RobotJointPlane[] planes = new RobotJointPlane[transforms.Count];
             for (int index = 0; index < transforms.Count; index++)
             {
