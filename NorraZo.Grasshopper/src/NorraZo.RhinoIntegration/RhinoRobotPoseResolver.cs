@@ -88,8 +88,7 @@ public sealed class RhinoRobotPoseResolver
         RobotMeshKind meshKind,
         IReadOnlyList<Rhino.Geometry.Transform> poseTransforms)
     {
-        IReadOnlyList<RhinoPreviewMesh> buildMeshes = RhinoPoseMeshAssembler.BuildRobot(robot, poseTransforms, meshKind);
-        return RhinoPoseMeshAssembler.CreateOutputCopies(buildMeshes);
+        return RhinoPoseMeshAssembler.CreateOutputCopies(RhinoPoseMeshAssembler.BuildRobot(robot, poseTransforms, meshKind));
     }
 
     private IReadOnlyList<Rhino.Geometry.Plane> TransformJointPlanes(

@@ -104,9 +104,8 @@ internal static class RobotModelDatabase
                 throw new InvalidOperationException($"Unable to determine shared model root for '{group.Key}'.");
             }
 
-            string databaseRootPath = modelRootParentPath;
             string urdfPath = Path.Combine(extractedModelRoot, urdfResource.RelativePath.Replace('/', Path.DirectorySeparatorChar));
-            models[group.Key] = new RobotModelEntry(group.Key, databaseRootPath, extractedModelRoot, urdfPath);
+            models[group.Key] = new RobotModelEntry(group.Key, modelRootParentPath, extractedModelRoot, urdfPath);
         }
 
         return models;

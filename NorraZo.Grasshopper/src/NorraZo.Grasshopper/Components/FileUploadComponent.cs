@@ -273,10 +273,9 @@ public sealed class FileUploadComponent : RobotProgramUploadComponent, IGH_Varia
     {
         RobotStateReadIdentity robotIdentity = RobotStateReadOperation.NormalizeRobotIdentity(dashboardClient.GetRobotIdentification());
         string robotModel = robotIdentity.Model;
-        string programModel = programRobotModel;
-        return string.Equals(programModel, robotModel, StringComparison.OrdinalIgnoreCase)
+        return string.Equals(programRobotModel, robotModel, StringComparison.OrdinalIgnoreCase)
             ? string.Empty
-            : $" WARNING: Program is for {programModel}; connected robot is {robotModel} ({GetSeriesName(robotIdentity)}).";
+            : $" WARNING: Program is for {programRobotModel}; connected robot is {robotModel} ({GetSeriesName(robotIdentity)}).";
     }
 
     private static string GetProgramRelativePath(string urpPath)

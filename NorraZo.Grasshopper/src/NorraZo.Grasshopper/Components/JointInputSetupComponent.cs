@@ -146,7 +146,6 @@ public sealed class JointInputSetupComponent : GH_Component
         for (int index = 0; index < JointNames.Length; index++)
         {
             var input = merge.Params.Input[index];
-            _ = JointNames[index];
             input.Optional = true;
         }
     }

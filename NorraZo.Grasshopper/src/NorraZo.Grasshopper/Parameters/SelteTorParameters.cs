@@ -54,7 +54,7 @@ public abstract class SelteTorGoo<T> : GH_Goo<T>
     }
 
     protected T? CopyValue() => RobotValueArchive.Copy(Value);
-    public override bool IsValid => (object?)Value != null;
+    public override bool IsValid => Value != null;
     public override string ToString() => Value?.ToString() ?? $"Null {TypeName}";
 
     public override bool CastFrom(object? source)
